@@ -415,10 +415,7 @@ namespace InstallWizard
 		{
 			WriteLog(string.Join(Environment.NewLine, new[] { text }.Concat(additionalLines ?? new string[0])), prefix);
 		}
-        /// <summary>
-        /// The meaning of the numeric arguments is defined by Logging.
-        /// </summary>
-        private static Logging _mainLog = new Logging(@"InstallWizard.log", null, 10, 30);
+        private static Logging _mainLog = new Logging(@"InstallWizard.log");
         private static Queue<Tuple<string, string>> LogQueue = new Queue<Tuple<string, string>>();
 
         private static void WriteLog(string text, string prefix)

@@ -7,7 +7,6 @@ using System.ComponentModel;
 using AMTANGEE.Cloud.SoftwareService.Models;
 
 using InstallWizard.Settings;
-using InstallWizard.LocalizationResources;
 
 namespace InstallWizard
 {

@@ -18,9 +18,9 @@ namespace InstallWizard.Controls
     /// Interaktionslogik für BackupDatabaseControl.xaml
     /// </summary>
     public partial class BackupDatabaseControl : UserControl,
-        EventHandler.IPageControl, Controls.EventHandler.IDelayedContinue
+        IPageControl, IDelayedContinue
     {
-        public EventHandler.IPageContainer PageContainer { get; set; }
+        public IPageContainer PageContainer { get; set; }
         public UserControl ThisControl
         { get { return this; } }
 

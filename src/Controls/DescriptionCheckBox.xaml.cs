@@ -16,9 +16,9 @@ namespace InstallWizard.Controls
         /// Raised after Checked or UnChecked, with this control as sender rather than the inner
         /// CheckBox.
         /// </summary>
-        public event EventHandler OnCheckedChanged;
-        public event EventHandler Checked;
-        public event EventHandler UnChecked;
+        public event System.EventHandler OnCheckedChanged;
+        public event System.EventHandler Checked;
+        public event System.EventHandler UnChecked;
 
         #region Bindings
 

@@ -8,19 +8,12 @@ using System.Windows.Controls;
 using InstallWizard.Tasks;
 using InstallWizard.Settings;
 using SqlSettings;
-using InstallWizard.Communicator;
-using EventHandler;
 using System.Linq;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using InstallWizard.Exceptions;
-using InstallWizard.Tasks.SqlServerTasks;
 using InstallWizard.Controls;
 using ZENREREX.Cloud.LicenseService.Models.License.AccountingGateway;
 using ZENREREX.Cloud.LicenseService.Models.License.Catalog;
-using InstallWizard.Tasks.ServiceTasks;
-using InstallWizard.Tasks.DatabaseTasks;
-using InstallWizard.Tasks.ZenrerexServerUpdate;
 
 namespace InstallWizard.Controls
 {

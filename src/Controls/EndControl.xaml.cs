@@ -1,4 +1,3 @@
-using IO = System.IO;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -19,6 +18,7 @@ using AMTANGEE.SDK.Installation;
 
 namespace InstallWizard.Controls
 {
+    using IO = System.IO;
     /// <summary>
     /// Interaction logic for EndControl.xaml
     /// </summary>
@@ -339,7 +339,7 @@ namespace InstallWizard.Controls
 
             // Stopped suite services are started whatever boxes are checked. Each failure is
             // logged on its own so the other services are still attempted.
-            foreach (var service in ToolBox.GetAmtangeeServiceControllers().Where(x => x.Status == ServiceControllerStatus.Stopped))
+            foreach (var service in ToolBox.GetZenrerexServiceControllers().Where(x => x.Status == ServiceControllerStatus.Stopped))
             {
                 try
                 {

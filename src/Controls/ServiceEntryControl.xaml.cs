@@ -16,17 +16,17 @@ namespace InstallWizard.Controls
         /// <summary>
         /// Occurs when [on checked changed].
         /// </summary>
-        public event EventHandler OnCheckedChanged;
+        public event System.EventHandler OnCheckedChanged;
 
         /// <summary>
         /// Occurs when [checked].
         /// </summary>
-        public event EventHandler Checked;
+        public event System.EventHandler Checked;
 
         /// <summary>
         /// Occurs when [un checked].
         /// </summary>
-        public event EventHandler UnChecked;
+        public event System.EventHandler UnChecked;
 
         #endregion
 

@@ -166,7 +166,7 @@ namespace InstallWizard.Tasks
 
             Global.WriteDebugLog("Start amtangee services");
 
-            IEnumerable<ServiceController> amtangeeServices = ToolBox.GetAmtangeeServiceControllers();
+            IEnumerable<ServiceController> amtangeeServices = ToolBox.GetZenrerexServiceControllers();
 
             OnSetupProgressBar?.Invoke(this, Messages.InitializeUpdateProcessTxt, amtangeeServices.Count(), 0);
 

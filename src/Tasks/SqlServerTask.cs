@@ -14,7 +14,7 @@ using System.Management.Automation.Runspaces;
 using System.Collections.ObjectModel;
 
 using InstallWizard.EventHandler;
-using static InstallWizard.Settings;
+using InstallWizard.Settings;
 
 namespace InstallWizard.Tasks
 {

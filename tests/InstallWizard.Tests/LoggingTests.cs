@@ -1,0 +1,25 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace InstallWizard.Tests
+{
+    public class LoggingTests
+    {
+        [Fact]
+        public void Write_AppendsTimestampedLinesToTheDatedFile()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "iw-log-" + Guid.NewGuid().ToString("N"));
+            var log = new Logging("Setup", dir);
+
+            log.Write("first", "INFO:");
+            log.Write("second");
+
+            var file = Path.Combine(dir, "Setup" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+            var lines = File.ReadAllLines(file);
+            Assert.Equal(2, lines.Length);
+            Assert.EndsWith(" INFO: first", lines[0]);
+            Assert.EndsWith(" second", lines[1]);
+        }
+    }
+}
