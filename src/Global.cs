@@ -82,6 +82,25 @@ namespace InstallWizard
         public static bool DebugMode { get; set; }
         public static bool UpdatepathOnly { get; set; }
         public static char DefaultPasswordChar = '•';
+        public static string WindowTitle => "Installationsassistent";
+        /// <summary>
+        /// Sub-folder of the update path in which the database loader leaves update-failure.txt.
+        /// </summary>
+        public static string Upd_v1002_Folder = "Upd_v1002";
+
+        public const string STR_WEB_CLIENT_SETTINGS = "Web client settings";
+        /// <summary>
+        /// Matches a non-digit: such a character typed into the port box is rejected.
+        /// </summary>
+        public const string STR_REGEX_VALIDATE = "[^0-9]";
+        public const string STR_TARGETPATH_EMPTY = "Please enter a target path.";
+        public const string STR_TARGETPATH_NEW_NOT_CREATED = "The target path does not exist and could not be created.";
+        public const string STR_WEBSITE_EMPTY = "Please enter a website name.";
+        public const string STR_APP_POOL_EMPTY = "Please enter an application pool.";
+        public const string STR_APP_POOL_ALREADY_EXISTS = "The application pool already exists.";
+        public const string STR_PORT_INVALID = "Please enter a valid port.";
+        public const string STR_HTTP_PORT = "80";
+        public const string STR_HTTPS_PORT = "443";
 
         private static EndpointDefinitions _endpointDefinitions;
         public static EndpointDefinitions EndpointDefinitions

@@ -146,5 +146,167 @@ namespace InstallWizard.Properties {
                 return ((System.Drawing.Bitmap)(obj));
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A Windows user with this name already exists..
+        /// </summary>
+        internal static string CheckInput_UserNameAlreadyExists {
+            get {
+                return ResourceManager.GetString("CheckInput_UserNameAlreadyExists", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The open sessions could not be read. Please make sure that all users have closed the application before you continue..
+        /// </summary>
+        internal static string CloseZenrerexControl_GetSessionFailed_Body {
+            get {
+                return ResourceManager.GetString("CloseZenrerexControl_GetSessionFailed_Body", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Sessions could not be read.
+        /// </summary>
+        internal static string CloseZenrerexControl_GetSessionFailed_Header {
+            get {
+                return ResourceManager.GetString("CloseZenrerexControl_GetSessionFailed_Header", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Close the application.
+        /// </summary>
+        internal static string CloseZenrerexControl_HeadLine {
+            get {
+                return ResourceManager.GetString("CloseZenrerexControl_HeadLine", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Configuring.
+        /// </summary>
+        internal static string msgSetupProgessBarConfigure {
+            get {
+                return ResourceManager.GetString("msgSetupProgessBarConfigure", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Copying files.
+        /// </summary>
+        internal static string msgSetupProgessBarCopy {
+            get {
+                return ResourceManager.GetString("msgSetupProgessBarCopy", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Extracting files.
+        /// </summary>
+        internal static string msgSetupProgessBarExtract {
+            get {
+                return ResourceManager.GetString("msgSetupProgessBarExtract", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Removing old files.
+        /// </summary>
+        internal static string msgSetupProgessBarRemoveOldFiles {
+            get {
+                return ResourceManager.GetString("msgSetupProgessBarRemoveOldFiles", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Die Installation des SQL Servers ist fehlgeschlagen..
+        /// </summary>
+        internal static string SQLN_ERROR {
+            get {
+                return ResourceManager.GetString("SQLN_ERROR", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Web client user.
+        /// </summary>
+        internal static string WebClientUC_Headline {
+            get {
+                return ResourceManager.GetString("WebClientUC_Headline", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The user name may have at most 20 characters..
+        /// </summary>
+        internal static string WebClientUC_MaxLengthOfUsername20 {
+            get {
+                return ResourceManager.GetString("WebClientUC_MaxLengthOfUsername20", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Please choose one of the options..
+        /// </summary>
+        internal static string WebClientUC_NoOptionChecked {
+            get {
+                return ResourceManager.GetString("WebClientUC_NoOptionChecked", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to No option chosen.
+        /// </summary>
+        internal static string WebClientUC_NoOptionChecked_Header {
+            get {
+                return ResourceManager.GetString("WebClientUC_NoOptionChecked_Header", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Please enter a password..
+        /// </summary>
+        internal static string WebClientUC_NoPasswordSpecified {
+            get {
+                return ResourceManager.GetString("WebClientUC_NoPasswordSpecified", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Please enter a user name..
+        /// </summary>
+        internal static string WebClientUC_NoUserSpecified {
+            get {
+                return ResourceManager.GetString("WebClientUC_NoUserSpecified", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The user name or the password is not a valid Windows login..
+        /// </summary>
+        internal static string WebClientUC_NoValidWindowsLogin {
+            get {
+                return ResourceManager.GetString("WebClientUC_NoValidWindowsLogin", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The passwords do not match..
+        /// </summary>
+        internal static string WebClientUC_PasswordsDoNotMatch {
+            get {
+                return ResourceManager.GetString("WebClientUC_PasswordsDoNotMatch", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The user name contains characters that are not allowed..
+        /// </summary>
+        internal static string WebClientUC_UseOnlyValidForBothPossibilitiesCharsInUsername {
+            get {
+                return ResourceManager.GetString("WebClientUC_UseOnlyValidForBothPossibilitiesCharsInUsername", resourceCulture);
+            }
+        }
     }
 }
