@@ -844,14 +844,14 @@ namespace InstallWizard
 				var vendors = sub.GetSubKeyNames();
 				if (vendors.Contains("Zenrerex"))
 				{
-					if (CheckDbEntryForZenrerexConnection(sub.OpenSubKey("Zenrerex"))) cur = new ZenrerexDbConnectionEntry(sub);
+					if (CheckDbEntryForZenrerexConnection(sub.OpenSubKey("Zenrerex"))) cur = new ZenrerexDbConnectionEntry(sub.OpenSubKey("Zenrerex"));
 				}
 				else if (vendors.Contains("Zenrerex GmbH"))
 				{
 					var sub2 = sub.OpenSubKey("Zenrerex GmbH");
 					foreach (var subluckcompany in sub2.GetSubKeyNames())
 						if (CheckDbEntryForZenrerexConnection(sub2.OpenSubKey(subluckcompany)))
-							cur = new ZenrerexDbConnectionEntry(sub);
+							cur = new ZenrerexDbConnectionEntry(sub2.OpenSubKey(subluckcompany));
 				}
 				// Entries count as equal when all five connection fields match. The first
 				// occurrence is kept.
