@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Text.RegularExpressions;
 using System.Windows.Media.Imaging;
-using ZENREREX.Cloud.SoftwareService.Models;
+using AMTANGEE.Cloud.SoftwareService.Models;
 
 namespace InstallWizard
 {

@@ -1,6 +1,6 @@
-using ZENREREX.Cloud.BaseApiClient;
-using ZENREREX.Cloud.LicenseService;
-using ZENREREX.Cloud.SoftwareService;
+using AMTANGEE.Cloud.BaseApiClient;
+using AMTANGEE.Cloud.LicenseService;
+using AMTANGEE.Cloud.SoftwareService;
 using InstallWizard.Controls;
 using InstallWizard.Settings;
 using Microsoft.SqlServer.Management.Smo;
@@ -9,7 +9,7 @@ using Microsoft.Web.Administration;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Diagnostics;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;

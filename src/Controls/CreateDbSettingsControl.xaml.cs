@@ -51,7 +51,7 @@ namespace InstallWizard.Controls
                     var existSQL = "select count(*) from sys.databases where name = @name";
                     if (Global.SqlConnection.State != System.Data.ConnectionState.Open)
                         Global.SqlConnection.Open();
-                    using (var existCommand = new System.Data.SqlClient.SqlCommand(existSQL, Global.SqlConnection))
+                    using (var existCommand = new Microsoft.Data.SqlClient.SqlCommand(existSQL, Global.SqlConnection))
                     {
                         existCommand.Parameters.AddWithValue("@name", TbDatabaseName.Text);
                         var exist = existCommand.ExecuteScalar();

@@ -1,4 +1,3 @@
-using Ensure;
 using Microsoft.Win32;
 using Microsoft.SqlServer.Management.Smo;
 using System;
@@ -7,13 +6,10 @@ using System.ServiceProcess;
 using System.Windows.Controls;
 using InstallWizard.Tasks;
 using InstallWizard.Settings;
-using SqlSettings;
 using System.Linq;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using InstallWizard.Controls;
-using ZENREREX.Cloud.LicenseService.Models.License.AccountingGateway;
-using ZENREREX.Cloud.LicenseService.Models.License.Catalog;
 
 namespace InstallWizard.Controls
 {

@@ -13,8 +13,7 @@ using System.Windows.Shapes;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 using InstallWizard.Settings;
-using System.Data.SqlClient;
-using AMTANGEE.SDK.Installation;
+using Microsoft.Data.SqlClient;
 
 namespace InstallWizard.Controls
 {

@@ -1,4 +1,3 @@
-using ZENREREX.SDK;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,14 +1,14 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using ZENREREX.Cloud.SoftwareService;
-using ZENREREX.Cloud.SoftwareService.Models;
+using AMTANGEE.Cloud.SoftwareService;
+using AMTANGEE.Cloud.SoftwareService.Models;
 using InstallWizard.Settings;
 
 namespace InstallWizard.Controls

@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using ZENREREX.Cloud.SoftwareService;
+using AMTANGEE.Cloud.SoftwareService;
 using InstallWizard.Settings;
 
 namespace InstallWizard.Controls

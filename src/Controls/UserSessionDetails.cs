@@ -63,7 +63,7 @@ namespace InstallWizard.Controls
 
 				List<UserSessionDetails> userSessionDetails = new List<UserSessionDetails>();
 
-				System.Data.SqlClient.SqlDataAdapter sqlDataAdapter = new System.Data.SqlClient.SqlDataAdapter(dg3ypDAonQcOidMs0w.WP6RZJql8gZrNhVA9v.L3hoFlcqP6(37302), Global.SqlConnection);
+				Microsoft.Data.SqlClient.SqlDataAdapter sqlDataAdapter = new Microsoft.Data.SqlClient.SqlDataAdapter(dg3ypDAonQcOidMs0w.WP6RZJql8gZrNhVA9v.L3hoFlcqP6(37302), Global.SqlConnection);
 				System.Data.DataSet dataSet = new System.Data.DataSet();
 
 				sqlDataAdapter.Fill(dataSet);

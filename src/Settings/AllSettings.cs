@@ -7,10 +7,8 @@ using Microsoft.Win32;
 using System.Text;
 using System.Windows;
 using System.Xml;
-using ZENREREX.Cloud.SoftwareService;
-using ZENREREX.Cloud.SoftwareService.Exceptions;
-using ZENREREX.Cloud.SoftwareService.Logic;
-using System.Data.SqlClient;
+using AMTANGEE.Cloud.SoftwareService;
+using Microsoft.Data.SqlClient;
 using System.ServiceProcess;
 using Microsoft.SqlServer.Management.Smo;
 using System.Data;
@@ -18,7 +16,6 @@ using System.Security.Principal;
 using System.Data.Sql;
 using System.Data.SqlTypes;
 using System.Security.Cryptography;
-using mInstallFiles.Logic;
 
 namespace InstallWizard.Settings
 {

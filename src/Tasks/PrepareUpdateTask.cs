@@ -6,7 +6,7 @@ using InstallWizard.Settings;
 using Microsoft.Web.Administration;
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;

@@ -1,6 +1,5 @@
 #region Using Directives
 
-using ZENREREX.SDK;
 
 using InstallWizard.IO;
 using InstallWizard.Settings;
@@ -8,7 +7,7 @@ using InstallWizard.Settings;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
