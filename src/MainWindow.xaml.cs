@@ -323,7 +323,7 @@ namespace InstallWizard
     private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
     {
       // Closing is refused outright on the final page.
-      if (CurrentPage.ThisPage.Title == "Abschluss")
+      if (CurrentPage?.ThisPage.Title == "Abschluss")
       {
         e.Cancel = true;
       }

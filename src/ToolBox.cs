@@ -1,6 +1,3 @@
-using AMTANGEE.Cloud.BaseApiClient;
-using AMTANGEE.Cloud.LicenseService;
-using AMTANGEE.Cloud.SoftwareService;
 using InstallWizard.Controls;
 using InstallWizard.Settings;
 using Microsoft.SqlServer.Management.Smo;

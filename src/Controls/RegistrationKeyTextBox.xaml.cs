@@ -35,7 +35,7 @@ namespace InstallWizard.Controls
         /// Checks if current input is a proper registration key
         /// </summary>
         /// <returns>True on correct and input, false otherwise</returns>
-        public bool IsKeyCorrect { get { return _registrationKeyRegex.IsMatch(Text.Replace("-", "")); } }
+        public bool IsKeyCorrect { get { return _registrationKeyRegex.IsMatch(Text); } }
 
         public RegistrationKeyTextBox() : base()
         {

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using AMTANGEE.Cloud.SoftwareService;
 using InstallWizard.Settings;
 
 namespace InstallWizard.Controls

@@ -7,7 +7,6 @@ using Microsoft.Win32;
 using System.Text;
 using System.Windows;
 using System.Xml;
-using AMTANGEE.Cloud.SoftwareService;
 using Microsoft.Data.SqlClient;
 using System.ServiceProcess;
 using Microsoft.SqlServer.Management.Smo;

@@ -188,6 +188,7 @@ namespace InstallWizard.Tasks
             catch (Exception ex)
             {
                 Global.WriteErrorLog(ex);
+                DownloadFinished?.Invoke(this, false);
             }
         }
 

@@ -181,6 +181,7 @@ namespace InstallWizard.Tasks
                 if (extractor.ItemCount != extriactedFiles.Count)
                 {
                     DownloadRunning = false;
+                    DownloadFinished(this, false);
                     return;
                 }
 
