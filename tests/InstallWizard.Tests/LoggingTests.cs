@@ -21,5 +21,20 @@ namespace InstallWizard.Tests
             Assert.EndsWith(" INFO: first", lines[0]);
             Assert.EndsWith(" second", lines[1]);
         }
+
+        [Fact]
+        public void GlobalWriteLog_KeepsEntriesWhileTheFileIsLockedAndWritesThemFirstLater()
+        {
+            var id = Guid.NewGuid().ToString("N");
+            var file = Path.Combine(Directory.GetCurrentDirectory(), "InstallWizard" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+            Global.WriteInfoLog("warm-up " + id);
+
+            using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Global.WriteInfoLog("held back " + id);
+            Global.WriteInfoLog("after " + id);
+
+            var text = File.ReadAllText(file);
+            Assert.True(text.IndexOf("held back " + id) >= 0 && text.IndexOf("held back " + id) < text.IndexOf("after " + id));
+        }
     }
 }
