@@ -911,7 +911,7 @@ namespace InstallWizard
 		{
 			// Creating the class and querying its instances sit outside the try, so a WMI failure
 			// here reaches the caller.
-			var query = new ManagementClass("Win32_ServerFeature");
+			var query = new ManagementClass("Win32_OptionalFeature");
 			var coll = query.GetInstances();
 			var featureList = new List<WmiFeatureClass>();
 			try
