@@ -33,29 +33,12 @@ namespace InstallWizard.Controls
             InitializeComponent();
             _pageSection = pageSection;
             RegisterUserPage = new PageTemplate(registerControl, pageSection);
-            // Signing in moves the wizard on by itself; signing out sends Next to registration
-            // again.
-            LlcLogin.OnLogIn += (sender, token, user) =>
-            {
-                SetNextPage();
-                _onForceContinue(this, true);
-            };
-            LlcLogin.OnLogOut += (sender, token) => SetNextPage();
-        }
-
-        /// <summary>
-        /// Signed in, Next leads to the section that follows; otherwise to the registration page.
-        /// </summary>
-        private void SetNextPage()
-        {
-            PageContainer.NextPage = LlcLogin.CurrentToken != null
-                ? _pageSection.NextSection?.FirstPage ?? _pageSection.NextPageFallback
-                : RegisterUserPage;
+            // Signing in moves the wizard on by itself.
+            LlcLogin.OnLogIn += (sender, token, user) => _onForceContinue(this, true);
         }
 
         public void Activate()
         {
-            SetNextPage();
         }
 
         public bool CheckInput()
@@ -63,9 +46,14 @@ namespace InstallWizard.Controls
             return true;
         }
 
+        /// <summary>
+        /// Signed in, Next leads to the section that follows; otherwise to the registration page.
+        /// </summary>
         public async Task<bool> DoYourThing()
         {
-            SetNextPage();
+            PageContainer.NextPage = LlcLogin.CurrentToken != null
+                ? _pageSection.NextSection?.FirstPage ?? _pageSection.NextPageFallback
+                : RegisterUserPage;
             return true;
         }
     }

@@ -23,7 +23,7 @@ namespace InstallWizard.Tests
             return finished.Task.Result;
         }
 
-        private static void ChooseClientSoftware(Catalogue catalogue)
+        private static void ChooseClientSoftware()
         {
             var client = Global.SoftwareServiceClient.GetSoftware(SoftwareCategories.AMTANGEEClient).Data.Software.GetHighestVersion(version: "5.2").First();
             UpdatePathSettings.Software = new SoftwareInformation(client);
@@ -37,7 +37,7 @@ namespace InstallWizard.Tests
         {
             var catalogue = new Catalogue();
             catalogue.Add("AMTANGEEClient", "Client", "5.2.4", "", ("client.exe", "client 5.2.4"), ("Assemblies/sdk.dll", "sdk 5.2.4"));
-            ChooseClientSoftware(catalogue);
+            ChooseClientSoftware();
 
             Assert.True(await Download(new UpdatePathTask()));
 
@@ -70,7 +70,7 @@ namespace InstallWizard.Tests
 
             catalogue.Add("AMTANGEEClient", "Client", "5.2.4", "", ("client.exe", "client"));
             File.Delete(Path.Combine(catalogue.Folder, "Client-5.2.4.zip"));
-            ChooseClientSoftware(catalogue);
+            ChooseClientSoftware();
             Assert.False(await Download(new UpdatePathTask()));
         }
 
