@@ -441,6 +441,8 @@ namespace InstallWizard
         {
             // Empty or whitespace entries are dropped and do not flush the queue.
             if (String.IsNullOrWhiteSpace(text)) return;
+            // Downloads log from several threads at once; one writer at a time keeps entries whole.
+            lock (LogQueue)
             try
             {
                 // Entries held back by an earlier IOException are written first, so the log keeps

@@ -55,7 +55,8 @@ namespace InstallWizard.Controls
             tasks.Add(new UpdatePathTask());
             if (CreateDbSettings.CreateDatabase)
                 tasks.Add(new CreateDbTask());
-            if (!Global.UpdatepathOnly && !CreateDbSettings.CreateDatabase && BackupDbSettings.NeedsDbUpdate && BackupDbSettings.CreateBackup)
+            if (!Global.UpdatepathOnly && !CreateDbSettings.CreateDatabase && BackupDbSettings.NeedsDbUpdate && BackupDbSettings.CreateBackup
+                && !BackupDbSettings.BackupCreated && !BackupDbSettings.AlreadyBackedUp)
                 tasks.Add(new BackupDbTask());
             if (!Global.UpdatepathOnly && !CreateDbSettings.CreateDatabase && BackupDbSettings.NeedsDbUpdate)
                 tasks.Add(new PrepareUpdateTask());
@@ -98,9 +99,8 @@ namespace InstallWizard.Controls
             Global.WriteDebugLog("Installation finished: " + success);
             TbStatus.Text = success ? "Die Installation ist abgeschlossen." : "Die Installation ist fehlgeschlagen. Details stehen in der Protokolldatei.";
             PageContainer.ThisPage.Title = "";
-            // A failed installation ends the wizard here, as the error page does: Next closes it.
-            if (!success && PageContainer.PageSection != null)
-                PageContainer.PageSection.SectionCompleted = true;
+            if (!success)
+                PageContainer.NextPage = ToolBox.CreateErrorPage(TbStatus.Text);
             _onCanContinue(this, true);
         }
 
@@ -111,6 +111,7 @@ namespace InstallWizard.Controls
             var finished = new TaskCompletionSource<bool>();
             task.DownloadFinished += (sender, result, customText, tag) => finished.TrySetResult(result ?? false);
             task.DownloadTask.Start();
+            task.DownloadTask.ContinueWith(x => { Global.WriteErrorLog(x.Exception); finished.TrySetResult(false); }, TaskContinuationOptions.OnlyOnFaulted);
             return finished.Task;
         }
 

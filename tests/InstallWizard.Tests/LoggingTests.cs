@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace InstallWizard.Tests
@@ -35,6 +37,18 @@ namespace InstallWizard.Tests
 
             var text = File.ReadAllText(file);
             Assert.True(text.IndexOf("held back " + id) >= 0 && text.IndexOf("held back " + id) < text.IndexOf("after " + id));
+        }
+
+        [Fact]
+        public void GlobalWriteLog_KeepsEveryEntryWholeWhenThreadsWriteAtOnce()
+        {
+            var id = Guid.NewGuid().ToString("N");
+            var file = Path.Combine(Directory.GetCurrentDirectory(), "InstallWizard" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+
+            Parallel.For(0, 400, new ParallelOptions { MaxDegreeOfParallelism = 8 }, i => Global.WriteInfoLog("parallel " + id + " " + i + " end"));
+
+            var lines = File.ReadAllLines(file);
+            Assert.All(Enumerable.Range(0, 400), i => Assert.Contains(lines, l => l.EndsWith("INFO:  parallel " + id + " " + i + " end")));
         }
     }
 }
