@@ -279,6 +279,7 @@ namespace InstallWizard
 			if (string.IsNullOrWhiteSpace(dataSource) || (!integratedSecurity && (string.IsNullOrWhiteSpace(username) || string.IsNullOrWhiteSpace(password)))) return null;
 			var sb = new SqlConnectionStringBuilder();
 			sb.DataSource = dataSource;
+			sb.Encrypt = false;
 			sb.InitialCatalog = initialCatalog;
 			// Assigns and tests in one step: user ID and password are set only when integrated
 			// security is off.

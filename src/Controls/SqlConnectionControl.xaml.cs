@@ -142,6 +142,7 @@ namespace InstallWizard.Controls
 
             SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
             builder.DataSource = CbServerName.Text;
+            builder.Encrypt = false;
             SqlConnectionSettings.DataSource = CbServerName.Text;
 
             if (RbUseWinAuth.IsChecked != true)
@@ -357,6 +358,7 @@ namespace InstallWizard.Controls
             }
 
             builder.DataSource = CbServerName.Text;
+            builder.Encrypt = false;
 			if (RbUseSqlAuth.IsChecked.GetValueOrDefault())
 			{
 				builder.UserID = TbSqlUsername.Text;

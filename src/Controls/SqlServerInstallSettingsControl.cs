@@ -183,6 +183,7 @@ namespace InstallWizard.Controls
             // ".\SQLEXPRESS", and a blank name gives the default instance. The same value is
             // stored in SqlConnectionSettings.
             csb.DataSource = SqlConnectionSettings.DataSource = "." + (string.IsNullOrWhiteSpace(TbInstanceName.Text) ? "" : @"\" + TbInstanceName.Text);
+            csb.Encrypt = false;
             csb.UserID = SqlConnectionSettings.UserName = "sa";
             csb.Password = SqlConnectionSettings.Password = TbSaPassword.Password;
 

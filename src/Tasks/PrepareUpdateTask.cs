@@ -257,6 +257,7 @@ namespace InstallWizard.Tasks
             SqlConnectionStringBuilder conn = new SqlConnectionStringBuilder()
             {
                 DataSource = SqlConnectionSettings.DataSource,
+                Encrypt = false,
                 InitialCatalog = SqlConnectionSettings.InitialCatalog
             };
 

@@ -206,6 +206,7 @@ namespace InstallWizard.Tasks
                 // An empty or whitespace instance name means the default instance, addressed by
                 // the machine name alone.
                 builder.DataSource = Environment.MachineName + (String.IsNullOrWhiteSpace(SqlServerInstallSettings.InstanceName) ? "" : "\\" + SqlServerInstallSettings.InstanceName);
+                builder.Encrypt = false;
                 builder.UserID = "sa";
                 builder.Password = SqlServerInstallSettings.SaPassword;
                 // PersistSecurityInfo keeps the sa password in ConnectionString after the
