@@ -193,7 +193,7 @@ namespace InstallWizard
 			object WshDesktop = "Desktop";
 			var shell = (IWshRuntimeLibrary.WshShell)Activator
 				.CreateInstance(Marshal.GetTypeFromCLSID(
-					new Guid("0D43FE01-F093-11CF-8940-00A0C9054228")));
+					new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
 			var convertLinkName = (string)shell.SpecialFolders.Item(ref WshDesktop) + "\\" + linkName;
 			IWshRuntimeLibrary.IWshShortcut shortcut =
 				(IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(convertLinkName);

@@ -29,7 +29,7 @@ namespace InstallWizard
                 ZipArchive = ZipFile.OpenRead(value);
                 // Counts the same entries Start extracts, so ItemCount matches the number of
                 // progress steps.
-                ItemCount = ZipArchive.Entries.Where(x => !x.FullName.EndsWith(@"\") && !x.FullName.ToLower().Contains("update_")).ToList().Count;
+                ItemCount = ZipArchive.Entries.Where(x => !x.FullName.EndsWith(@"\") && !x.FullName.EndsWith("/") && !x.FullName.ToLower().Contains("update_")).ToList().Count;
             }
         }
 
@@ -72,7 +72,7 @@ namespace InstallWizard
 
                 int curProc = 0;
                 var parsedFiles = new List<string>();
-                foreach (ZipArchiveEntry file in ZipArchive.Entries.Where(x => !x.FullName.EndsWith(@"\") && !x.FullName.ToLower().Contains("update_")))
+                foreach (ZipArchiveEntry file in ZipArchive.Entries.Where(x => !x.FullName.EndsWith(@"\") && !x.FullName.EndsWith("/") && !x.FullName.ToLower().Contains("update_")))
                 {
                     string destinationPath = Path.Combine(targetFolder, file.FullName.Replace(@"\", "/"));
 

@@ -81,7 +81,8 @@ namespace InstallWizard.Controls
 
         private void this_TextChanged(object sender, TextChangedEventArgs e)
         {
-            if (tbRegisterInputcheckRunning)
+            // The placeholder is left as it is, so GotFocus still recognises it.
+            if (tbRegisterInputcheckRunning || Text == _emptyKeyString)
             {
                 // Important. Prevents loop when caret is set to the end!
                 return;
@@ -122,8 +123,6 @@ namespace InstallWizard.Controls
         {
             if (string.IsNullOrWhiteSpace(Text))
             { // If emtpy, add initial text again
-                // The placeholder text also passes through TextChanged and is reformatted there
-                // like typed input.
                 Text = _emptyKeyString;
                 Foreground = Brushes.LightGray;
                 FontStyle = FontStyles.Italic;
@@ -131,8 +130,9 @@ namespace InstallWizard.Controls
         }
         private void TextBox_Loaded(object sender, RoutedEventArgs e)
         {
-            // Init text
-            Text = _emptyKeyString;
+            // Init text, unless a key was filled in before the box was shown
+            if (string.IsNullOrEmpty(Text))
+                Text = _emptyKeyString;
         }
     }
 }

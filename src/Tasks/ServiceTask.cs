@@ -275,7 +275,7 @@ namespace InstallWizard.Tasks
                     // A service that was registered before is reinstalled into the folder recorded
                     // in its uninstall data.
                     if (serviceAllreadyRegistered && !string.IsNullOrWhiteSpace(serviceFolder))
-                        p.StartInfo.Arguments += " /TARGETPATH=" + serviceFolder.Replace("\"", "") + "\"";
+                        p.StartInfo.Arguments += " /TARGETPATH=\"" + serviceFolder.Replace("\"", "") + "\"";
                     
                     Global.WriteDebugLog(string.Format("StartInfo.Arguments = " + p.StartInfo.Arguments));
                     p.OutputDataReceived += Process_OutputDataReceived;

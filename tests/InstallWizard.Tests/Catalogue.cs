@@ -45,9 +45,14 @@ namespace InstallWizard.Tests
         {
             var zip = $"{displayname}-{version}.zip".Replace(' ', '_');
             using (var archive = ZipFile.Open(Path.Combine(Folder, zip), ZipArchiveMode.Create))
+            {
+                // Folder entries end in "/", as zip tools write them.
+                foreach (var folder in files.Select(x => Path.GetDirectoryName(x.Name)).Where(x => x != "").Distinct())
+                    archive.CreateEntry(folder + "/");
                 foreach (var file in files)
                     using (var writer = new StreamWriter(archive.CreateEntry(file.Name).Open()))
                         writer.Write(file.Content);
+            }
 
             var software = new Software
             {
