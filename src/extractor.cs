@@ -29,11 +29,13 @@ namespace InstallWizard
                 ZipArchive = ZipFile.OpenRead(value);
                 // Counts the same entries Start extracts, so ItemCount matches the number of
                 // progress steps.
-                ItemCount = ZipArchive.Entries.Where(x => !x.FullName.EndsWith(@"\") && !x.FullName.EndsWith("/") && !x.FullName.ToLower().Contains("update_")).ToList().Count;
+                ItemCount = EntriesToExtract.Count();
             }
         }
 
         public ZipArchive ZipArchive { get; private set; }
+        /// <summary>File entries, without folder entries (ending in "\" or "/") and update_ entries.</summary>
+        private IEnumerable<ZipArchiveEntry> EntriesToExtract => ZipArchive.Entries.Where(x => !x.FullName.EndsWith(@"\") && !x.FullName.EndsWith("/") && !x.FullName.ToLower().Contains("update_"));
         public int ItemCount { get; private set; }
         public string TargetFolder { get; set; }
 
@@ -72,7 +74,7 @@ namespace InstallWizard
 
                 int curProc = 0;
                 var parsedFiles = new List<string>();
-                foreach (ZipArchiveEntry file in ZipArchive.Entries.Where(x => !x.FullName.EndsWith(@"\") && !x.FullName.EndsWith("/") && !x.FullName.ToLower().Contains("update_")))
+                foreach (ZipArchiveEntry file in EntriesToExtract)
                 {
                     string destinationPath = Path.Combine(targetFolder, file.FullName.Replace(@"\", "/"));
 
