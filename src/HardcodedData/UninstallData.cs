@@ -152,12 +152,12 @@ namespace InstallWizard.HardcodedData
         /// <summary>
         /// Ruft ab, ob diese Version bereits installiert wurde.
         /// </summary>
-        public bool Installed => RegistryKey != null;
+        public bool Installed { get { using (var key = RegistryKey) return key != null; } }
 
         /// <summary>
         /// Ruft die angezeigte Version ab.
         /// </summary>
-        public string DisplayVersion => displayVersion ?? (displayVersion = (string)RegistryKey.GetValue("DisplayVersion", "1.0.0.0"));
+        public string DisplayVersion => displayVersion ?? (displayVersion = (string)RegistryKey?.GetValue("DisplayVersion", "1.0.0.0"));
         
         /// <summary>
         /// Ruft das passende <see cref="ServiceData"/> ab.
