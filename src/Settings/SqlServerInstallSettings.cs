@@ -54,11 +54,11 @@ namespace InstallWizard.Settings {
         }
 
         /// <summary>
-        /// A second call while the check is running or after it has succeeded does nothing. A
+        /// A second call while the check is queued, running or after it has succeeded does nothing. A
         /// faulted or canceled task is not skipped, and Start then throws.
         /// </summary>
         internal static void StartFileCheck() {
-            if (FileCheckTask.Status == TaskStatus.Running || FileCheckTask.Status == TaskStatus.RanToCompletion) {
+            if (FileCheckTask.Status == TaskStatus.WaitingToRun || FileCheckTask.Status == TaskStatus.Running || FileCheckTask.Status == TaskStatus.RanToCompletion) {
                 return;
             }
             FileCheckTask.Start();

@@ -52,11 +52,11 @@ namespace InstallWizard.Settings {
         }
 
         /// <summary>
-        /// Skips the start when the check is running or has succeeded; starting a faulted or
+        /// Skips the start when the check is queued, running or has succeeded; starting a faulted or
         /// canceled task throws.
         /// </summary>
         internal static void StartFileCheck() {
-            if (FileCheckTask.Status == TaskStatus.Running || FileCheckTask.Status == TaskStatus.RanToCompletion) {
+            if (FileCheckTask.Status == TaskStatus.WaitingToRun || FileCheckTask.Status == TaskStatus.Running || FileCheckTask.Status == TaskStatus.RanToCompletion) {
                 return;
             }
             FileCheckTask.Start();

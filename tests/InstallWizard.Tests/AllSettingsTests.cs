@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using InstallWizard.Settings;
 using Xunit;
 
@@ -76,6 +77,22 @@ namespace InstallWizard.Tests
             Assert.Contains("sqlhost", text);
             Assert.DoesNotContain("Datenbank erstellen", text);
             Assert.DoesNotContain("SQL Server Configuration", text);
+        }
+
+        [Fact]
+        public void StartFileCheck_CalledAgainWhileTheCheckIsQueued_DoesNothing()
+        {
+            SqlServerInstallSettings.ChosenSqlServer = null;
+            SqlServerInstallSettings.FileCheckTask = new Task<bool>(SqlServerInstallSettings.CheckFolder);
+            // The exclusive scheduler runs the queued check only after this caller has finished.
+            var scheduler = new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler;
+            Task.Factory.StartNew(() =>
+            {
+                SqlServerInstallSettings.StartFileCheck();
+                SqlServerInstallSettings.StartFileCheck();
+            }, default, TaskCreationOptions.None, scheduler).Wait();
+
+            Assert.False(SqlServerInstallSettings.FileCheckTask.Result);
         }
     }
 }
