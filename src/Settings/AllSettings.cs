@@ -128,7 +128,7 @@ namespace InstallWizard.Settings
                 dict.Add("Software, die aktualisiert wird", GetServiceDict(Global.ServicesToUpdate));
             //Installierte Softwarekomponenten
             if (Global.ServicesToInstall != null && Global.ServicesToInstall.Count > 0)
-                dict.Add(Global.UpdatepathOnly ? "Software, deren Programmdateien hinzugefügt werden" : "Software, die neu installiert wird", GetServiceDict(Global.ServicesToInstall.Where(x => !Global.ServicesToUpdate.Contains(x))));
+                dict.Add(Global.UpdatepathOnly ? "Software, deren Programmdateien hinzugefügt werden" : "Software, die neu installiert wird", GetServiceDict(Global.ServicesToInstall.Where(x => !(Global.ServicesToUpdate?.Contains(x) ?? false))));
             //Web-Client installieren (Pfadupdatepaketinstallation ausgenommen)
             if (!Global.UpdatepathOnly && WebClientSettings.InstallWebClient)
                 dict.Add("Web-Client", WebClientSettings.ToDict());

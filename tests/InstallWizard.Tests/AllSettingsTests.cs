@@ -20,6 +20,7 @@ namespace InstallWizard.Tests
             CreateDbSettings.DesiredDatabaseName = "Testdatenbank";
             CreateDbSettings.CreateUserForDatabase = false;
             Global.ServicesToInstall = new List<SoftwareInformation> { new SoftwareInformation(new() { Name = "Sync", Displayname = "Sync Service" }) };
+            Global.ServicesToUpdate = null;
 
             var html = AllSettings.ToHtml();
 
