@@ -214,9 +214,9 @@ namespace InstallWizard.Settings
         {
             try
             {
-                System.Xml.Serialization.XmlSerializer x = new System.Xml.Serialization.XmlSerializer(this.GetType());
+                System.Xml.Serialization.XmlSerializer x = new System.Xml.Serialization.XmlSerializer(typeof(string));
                 TextWriter writer = new StreamWriter(path);
-                x.Serialize(writer, this);
+                x.Serialize(writer, ToString());
                 writer.Close();
                 return true;
             }

@@ -34,7 +34,7 @@ namespace InstallWizard.Tests
         }
 
         [Fact]
-        public void ToDictAndToTxt_HoldExactlyTheSectionsOfTheChoicesMade()
+        public void ToDictToTxtAndToXml_HoldExactlyTheSectionsOfTheChoicesMade()
         {
             var sync = new SoftwareInformation(new() { Name = "Sync", Displayname = "Sync Service" });
             var index = new SoftwareInformation(new() { Name = "Index", Displayname = "Index Service" });
@@ -78,6 +78,9 @@ namespace InstallWizard.Tests
             Assert.Contains("sqlhost", text);
             Assert.DoesNotContain("Datenbank erstellen", text);
             Assert.DoesNotContain("SQL Server Configuration", text);
+            var xml = Path.ChangeExtension(txt, ".xml");
+            Assert.True(new AllSettings().ToXml(xml));
+            Assert.Contains("sqlhost", File.ReadAllText(xml));
         }
 
         [Fact]
