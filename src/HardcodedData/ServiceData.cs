@@ -123,7 +123,9 @@ namespace InstallWizard.HardcodedData
             // This runs while the static Data list is being built, so the registry is read once
             // per entry at type initialization. Folder does not change if the service is installed
             // or moved later.
-            string regFilepath = RegistryKey?.GetValue("FilePath", null) as string;
+            string regFilepath;
+            using (var key = RegistryKey)
+                regFilepath = key?.GetValue("FilePath", null) as string;
 
             if (!string.IsNullOrWhiteSpace(regFilepath))
                 folder = regFilepath.Substring(0, regFilepath.LastIndexOf('\\') + 1);
@@ -163,6 +165,6 @@ namespace InstallWizard.HardcodedData
         /// This checks the registry live on every access, unlike Folder, which is fixed at
         /// construction.
         /// </summary>
-        public bool Installed => RegistryKey != null;
+        public bool Installed { get { using (var key = RegistryKey) return key != null; } }
     }
 }

@@ -424,6 +424,7 @@ namespace InstallWizard.Settings
                 Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ZENREREX AG")
             };
             foreach (var key in keys)
+            using (key)
             {
                 //Current release
                 key.SetValue(@"InitialCatalog", InitialCatalog, RegistryValueKind.String);
