@@ -169,18 +169,14 @@ namespace InstallWizard.Controls
                                     else
                                         Global.WriteDebugLog("User are not greater 0");
                                 }
-                                // This is an independent if rather than else-if, so a mobile item
-                                // falls through to the Ecs chain. Its final else adds the item
-                                // again, and adding the same element twice to a panel throws. The
-                                // catch below logs that.
-                                if (item.ServiceSoftwareInformation?.IsCalCardDav ?? false)
+                                else if (item.ServiceSoftwareInformation?.IsCalCardDav ?? false)
                                 {
                                     if (Global.ChosenLicense.UsersMobile > 0)
                                         SpItems.Children.Add(item);
                                     else
                                         Global.WriteDebugLog("User are not greater 0");
                                 }
-                                if (item.ServiceSoftwareInformation?.IsEcs ?? false)
+                                else if (item.ServiceSoftwareInformation?.IsEcs ?? false)
                                 {
                                     if (Global.ChosenLicense.UsersImap > 0)
                                         SpItems.Children.Add(item);
@@ -292,6 +288,8 @@ namespace InstallWizard.Controls
 
                         currentPageContainer = closeZenrerex;
                     }
+                    else
+                        currentPageContainer = currentPageContainer.NextPage;
                 }
                 else
                     currentPageContainer.NextPage = null;
