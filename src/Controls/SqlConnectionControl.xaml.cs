@@ -411,7 +411,7 @@ namespace InstallWizard.Controls
 
 						// Leaves out the system databases master, model, msdb and tempdb, so only
 						// user databases are offered.
-						using (SqlDataAdapter adapter = new SqlDataAdapter("SELECT name FROM master.dbo.sysdatabases where type != 1 and name != 'master' and name != 'model' and name != 'msdb' and name != 'tempdb'", connection))
+						using (SqlDataAdapter adapter = new SqlDataAdapter("SELECT name FROM master.dbo.sysdatabases where name != 'master' and name != 'model' and name != 'msdb' and name != 'tempdb'", connection))
 						{
 							DataTable dt = new DataTable();
 							adapter.Fill(dt);
