@@ -57,14 +57,14 @@ namespace InstallWizard.Controls
                 sqls = sqls.Where(x => x.DisplayName.Contains(Language.German));
             
             // The list is materialised here so the ComboBox does not re-run the deferred LINQ
-            // filters.
-            CbSqlVersion.ItemsSource = sqls.OrderByDescending(x => x.Name).ToList();
+            // filters, and the preselection below picks one of the very items it shows.
+            CbSqlVersion.ItemsSource = sqls = sqls.OrderByDescending(x => x.Name).ToList();
             // On an English UI the preselection is the entry with the highest DisplayName
-            // containing "SQL Server 2014". On other UIs it is the first item in Name-descending
-            // order.
+            // containing "SQL Server 2014", or none when no entry contains it. On other UIs it is
+            // the first item in Name-descending order.
             if ((sqls?.Count() ?? 0) > 0)
                 if (CultureInfo.InstalledUICulture.Name.StartsWith("en"))
-                    CbSqlVersion.SelectedItem = sqls.OrderByDescending(x => x.DisplayName).First(x => x.DisplayName.Contains(Language.EnglishSS1));
+                    CbSqlVersion.SelectedItem = sqls.OrderByDescending(x => x.DisplayName).FirstOrDefault(x => x.DisplayName.Contains(Language.EnglishSS1));
                 else
                     CbSqlVersion.SelectedIndex = 0;
 
@@ -103,13 +103,12 @@ namespace InstallWizard.Controls
             else
             {
                 int p;
-                // The port must parse as an int and lie in 1..65535 before availability is probed.
+                // The port must parse as an int and lie in 1..65535; an occupied port is asked
+                // about further down.
                 if (!int.TryParse(TbPort.Text, out p))
                     probs.Add(InstallWizard.Resources.SqlServer_PortLabel + ": " + InstallWizard.Resources.SqlServer_PortMustBeANumber);
                 else if (p > 65535 || p < 1)
                     probs.Add(InstallWizard.Resources.SqlServer_PortLabel + ": " + InstallWizard.Resources.SqlServer_PortMustBeBetween1And65535);
-                else if (!ToolBox.PortIsAvailable(p))
-                    probs.Add(InstallWizard.Resources.SqlServer_PortLabel + ": " + InstallWizard.Resources.SqlServer_PortAlreadyOccupied);
             }
 
             // check SQL user password
