@@ -88,7 +88,7 @@ namespace InstallWizard.Controls
             // Existing content counts only if it has subdirectories or files other than .faillog
             // entries or a recycle bin. A missing or effectively empty folder passes without any
             // version check.
-            if (Directory.Exists(TbTargetPath.Text) && (Directory.GetDirectories(TbTargetPath.Text).Length > 0 || Directory.GetFiles(TbTargetPath.Text).Count(x => !(x.ToLower().Contains(@"\.faillog") || x.ToLower().EndsWith(@":\$recycle.bin"))) > 0))
+            if (Directory.Exists(TbTargetPath.Text) && (Directory.GetDirectories(TbTargetPath.Text).Count(x => !x.ToLower().EndsWith(@":\$recycle.bin")) > 0 || Directory.GetFiles(TbTargetPath.Text).Count(x => !(x.ToLower().Contains(@"\.faillog") || x.ToLower().EndsWith(@":\$recycle.bin"))) > 0))
             {
                 var assemblyFile = Path.Combine(TbTargetPath.Text, Constants.Assembly, Constants.CaveAssembly);
                 if (File.Exists(assemblyFile))
@@ -122,10 +122,11 @@ namespace InstallWizard.Controls
                 else
                 {
                     // When the assembly file is missing, the version cannot be checked. The user
-                    // must agree to a backup to continue, but BackupOldData is not set on this
-                    // path.
+                    // must agree to a backup to continue.
                     if (MessageBox.Show("The existing data could not be verified. Should the existing data be backupped?", "Value check!", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
                         return false;
+
+                    UpdatePathSettings.BackupOldData = true;
                 }
             }
             return true;
