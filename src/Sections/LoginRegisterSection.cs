@@ -20,6 +20,8 @@ namespace InstallWizard.Sections
 
         public LoginRegisterSection(LoginRegisterControl loginRegisterControl = null, RegisterControl registerUserControl = null, IPageSection nextSection = null, IPageSection previousSection = null)
         {
+            NextSection = nextSection;
+            PreviousSection = previousSection;
             registerUserControl = registerUserControl ?? new RegisterControl();
             // The register control is passed in so the login control can expose the register page
             // as its own.
