@@ -84,7 +84,7 @@ namespace InstallWizard.Controls
             SpCreateBackup.IsEnabled = true;
             TbConfirmation.Text = "";
             SpCreateBackup.Visibility = Visibility.Visible;
-            if (TbTarget.Text.Length > 0 || !Directory.Exists(TbTarget.Text))
+            if (TbTarget.Text.Length > 0 && !Directory.Exists(TbTarget.Text))
                 OnCanContinue(this, true);
         }
 
@@ -127,9 +127,11 @@ namespace InstallWizard.Controls
                     // Fallback when SMO fails: read the instance's BackupDirectory registry value
                     // through xp_instance_regread. The path is taken from the second column of the
                     // first row.
-                    SqlDataReader readBackupPath = new SqlCommand("exec master..xp_instance_regread N'HKEY_LOCAL_MACHINE', N'Software\\Microsoft\\MSSQLServer\\MSSQLServer', N'BackupDirectory'", Global.SqlConnection).ExecuteReader();
-                    readBackupPath.Read();
-                    this.TbDefaultPath.Text = Path.Combine((string)readBackupPath[1], "BackupDB_" + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + ".bak");
+                    using (SqlDataReader readBackupPath = new SqlCommand("exec master..xp_instance_regread N'HKEY_LOCAL_MACHINE', N'Software\\Microsoft\\MSSQLServer\\MSSQLServer', N'BackupDirectory'", Global.SqlConnection).ExecuteReader())
+                    {
+                        readBackupPath.Read();
+                        this.TbDefaultPath.Text = Path.Combine((string)readBackupPath[1], "BackupDB_" + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + ".bak");
+                    }
                     this.TbDefaultPath.Visibility = Visibility.Visible;
                 }
                 catch (Exception ex2)
@@ -208,12 +210,16 @@ namespace InstallWizard.Controls
                         // path is read by the SQL Server service on its own machine.
                         if (!this.TbTarget.Text.StartsWith(@"\\"))
                         {
+                            // Without message boxes the question below waits for the next check
+                            // that may show them.
+                            if (!showMessageBox)
+                                return true;
                             // If the server's machine name could not be read, the user is warned
                             // and must confirm with Yes, because it is unknown whether the path is
                             // local to the server.
                             if (string.IsNullOrWhiteSpace(this.sqlServerHostName))
                             {
-                                MessageBoxResult result = MessageBox.Show("Sie haben einen lokalen Pfad angegeben. Der SQL-Server befindet sich nicht auf diesem Host. Der SQL-Server-Dienst muss auf diesen Speicherort Schreibrechte haben!\r\nMöchten Sie fortfahren?\r\nAuf dem SQL-Server ist eine Datei nach dem angegebenen Schema zu finden.", "Warnung", MessageBoxButton.YesNo, MessageBoxImage.Asterisk);
+                                MessageBoxResult result = MessageBox.Show("Sie haben einen lokalen Pfad angegeben. Es ist nicht bekannt, ob sich der SQL-Server auf diesem Host befindet. Der SQL-Server-Dienst muss auf diesen Speicherort Schreibrechte haben!\r\nMöchten Sie fortfahren?\r\nAuf dem SQL-Server ist eine Datei nach dem angegebenen Schema zu finden.", "Warnung", MessageBoxButton.YesNo, MessageBoxImage.Asterisk);
                                 if (result == MessageBoxResult.Yes)
                                     return true;
                             }
