@@ -70,6 +70,9 @@ namespace InstallWizard.Controls
                 // keeps it enabled.
                 _onCanContinue(this, Settings.BackupDbSettings.BackupCreated);
 
+                // Rows of an earlier visit are removed before this visit's rows go in.
+                foreach (var row in SpControls.Children.OfType<TaskControl>().Where(x => x.IsSubItem).ToList())
+                    SpControls.Children.Remove(row);
                 // Cannot update progress of the backup while the services are running
                 List<TaskControl> tcs = ToolBox.GetZenrerexServiceControllers().Where(x => x.Status != ServiceControllerStatus.Stopped).OrderByDescending(x => x.DisplayName).Select(x => new TaskControl(new StopAServiceTask(x)) { IsSubItem = true, Margin = new System.Windows.Thickness(19, 10, 0, 0) }).ToList();
                 // A new backup task is created on every activation, so each visit to this page

@@ -156,11 +156,12 @@ namespace InstallWizard.Controls
                 var files = IO.Directory.GetFiles(dir, "*", IO.SearchOption.TopDirectoryOnly).ToList();
 
                 var global_js_filepath = IO.Path.Combine(dir, "Global.json");
-                if (IO.File.Exists(global_js_filepath))
+                if (IO.File.Exists(global_js_filepath) && !files.Contains(global_js_filepath))
                     files.Add(global_js_filepath);
 
-                // The details log is only added when ToHtml reports that it was written.
-                if (AllSettings.ToHtml("InstallDetails.log"))
+                // The details log is only added when ToHtml reports that it was written, and only
+                // once when an earlier one is already in the listing.
+                if (AllSettings.ToHtml("InstallDetails.log") && !files.Contains(IO.Path.Combine(dir, "InstallDetails.log")))
                     files.Add(IO.Path.Combine(dir, "InstallDetails.log"));
 
                 var tempfiles = IO.Directory.GetFiles(Global.TempPath, "*", IO.SearchOption.AllDirectories);

@@ -99,6 +99,8 @@ namespace InstallWizard.Controls
             catch (Exception ex)
             {
                 Global.WriteErrorLog(ex);
+                // The view stays logged out, so no token is kept either.
+                CurrentToken = null;
                 Dispatcher?.Invoke(() => IsEnabled = true);
                 BrintToFront();
             }

@@ -75,12 +75,8 @@ namespace InstallWizard.Controls
         private void LbServiceDescription_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             // Setting IsChecked raises the checkbox's Checked or Unchecked handler, and each
-            // handler already invokes OnCheckedChanged. The invoke below is raised in addition to
-            // those.
+            // handler invokes OnCheckedChanged.
             IsChecked = !IsChecked;
-            // This passes mouse event arguments, while the handlers pass routed event arguments.
-            // Subscribers should rely on the sender only.
-            OnCheckedChanged?.Invoke(this, e);
         }
 
         /// <summary>

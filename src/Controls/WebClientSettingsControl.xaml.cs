@@ -101,7 +101,7 @@ namespace InstallWizard.Controls
 			else
 			{
 				int port;
-				if (!int.TryParse(TbPort.Text, out port))
+				if (!int.TryParse(TbPort.Text, out port) || port < 1 || port > 65535)
 					fieldsInvalid.Add(Global.STR_PORT_INVALID);
 			}
 
