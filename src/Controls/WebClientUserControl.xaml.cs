@@ -19,7 +19,7 @@ namespace InstallWizard.Controls
         /// Characters rejected anywhere in a user name. Backslash and '@' are not in this set, so
         /// each page decides separately how many of them it allows.
         /// </summary>
-        static string forbiddenUsernameCharacters = "\"/\\[]:;|,+*?<>=.";
+        static string forbiddenUsernameCharacters = "\"/[]:;|,+*?<>=.";
 
         public UserControl ThisControl => this;
 
