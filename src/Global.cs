@@ -449,27 +449,30 @@ namespace InstallWizard
                 // the original order.
                 while (LogQueue.Count > 0)
                 {
-                    Tuple<string, string> temp = LogQueue.Dequeue();
+                    Tuple<string, string> temp = LogQueue.Peek();
                     _mainLog.Write(temp.Item1, temp.Item2);
+                    LogQueue.Dequeue();
                 }
                 _mainLog.Write(text, prefix);
                 while (LogQueue.Count > 0)
                 {
-                    Tuple<string, string> temp = LogQueue.Dequeue();
+                    Tuple<string, string> temp = LogQueue.Peek();
                     _mainLog.Write(temp.Item1, temp.Item2);
+                    LogQueue.Dequeue();
                 }
             }
             catch (IOException)
             {
-                // The entry is kept for the next write instead of being lost. A failure partway
-                // through the queue drains loses that dequeued entry and re-queues the current
-                // text, which changes the order.
+                // The entry is kept for the next write instead of being lost. A queued entry is
+                // taken off the queue only once written, so a failure partway through keeps it
+                // ahead of the current text.
                 LogQueue.Enqueue(new Tuple<string, string>(text, prefix));
             }
             catch (Exception ex)
             {
-                // A non-IO failure logs through this same method again.
-                WriteErrorLog(ex);
+                // A non-IO failure is queued as an error entry for the next write; logging it
+                // through this same method would fail again without end.
+                LogQueue.Enqueue(new Tuple<string, string>(ex.GetType().ToString() + ": " + ex.Message + Environment.NewLine + ex.StackTrace, "\r\nERROR: "));
             }
         }
     }

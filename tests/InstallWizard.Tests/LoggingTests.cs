@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -37,6 +38,24 @@ namespace InstallWizard.Tests
 
             var text = File.ReadAllText(file);
             Assert.True(text.IndexOf("held back " + id) >= 0 && text.IndexOf("held back " + id) < text.IndexOf("after " + id));
+        }
+
+        [Fact]
+        public void GlobalWriteLog_ReturnsWhenTheWriterFailsOtherThanWithAnIOException()
+        {
+            var id = Guid.NewGuid().ToString("N");
+            var file = Path.Combine(Directory.GetCurrentDirectory(), "InstallWizard" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+            var field = typeof(Global).GetField("_mainLog", BindingFlags.NonPublic | BindingFlags.Static);
+            var log = field.GetValue(null);
+            Global.WriteInfoLog("warm-up " + id);
+
+            field.SetValue(null, new Logging("InstallWizard") { Path = null });
+            try { Global.WriteInfoLog("lost " + id); }
+            finally { field.SetValue(null, log); }
+            Global.WriteInfoLog("after " + id);
+
+            var text = File.ReadAllText(file);
+            Assert.Contains("ArgumentNullException", text.Substring(text.IndexOf("warm-up " + id)));
         }
 
         [Fact]
