@@ -100,8 +100,9 @@ namespace InstallWizard
             try
             {
                 // Set before the handlers run, so subscribers can already read Extractor from
-                // inside OnDownloadCompleted.
-                DownloadFinished = true;
+                // inside OnDownloadCompleted. A failed or cancelled download does not count as
+                // finished, so no Extractor is built from a missing or partial file.
+                DownloadFinished = e.Error == null && !e.Cancelled;
 
                 //hide progressbar
                 OnHideProgressBar?.Invoke(null);
@@ -153,13 +154,13 @@ namespace InstallWizard
             try
             {
                 Global.WriteDebugLog("DownloadFileAsync: " + Url);
-                // Download errors are logged and swallowed, so callers cannot tell failure from
-                // success through the returned task.
+                // Download errors are logged and passed on, so the returned task fails with them.
                 await _client.DownloadFileTaskAsync(new Uri(Url), Target);
             }
             catch (Exception ex)
             {
                 Global.WriteErrorLog(ex);
+                throw;
             }
         }
 
@@ -172,8 +173,9 @@ namespace InstallWizard
             try
             {
                 _client.DownloadFile(new Uri(Url), Target);
-                // Without an extract location this returns the lazy property, which is still null
-                // here because DownloadFinished is only set by the async completion handler.
+                // The synchronous download raises no completion event, so it marks itself finished
+                // here; without an extract location the lazy property then builds the Extractor.
+                DownloadFinished = true;
                 return !string.IsNullOrWhiteSpace(_extractLocation) ? Extractor = new Extractor(Target, _extractLocation) : Extractor;
             }
             catch (Exception ex)

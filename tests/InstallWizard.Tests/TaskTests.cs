@@ -48,6 +48,18 @@ namespace InstallWizard.Tests
         }
 
         [Fact]
+        public void Downloader_SyncedDownloadWithoutExtractLocationReturnsItsExtractor()
+        {
+            var catalogue = new Catalogue();
+            catalogue.Add("Services", "Sync Service", "5.2.3", "Sync", ("sync.exe", "sync"));
+            var url = new Uri(Path.Combine(catalogue.Folder, "Sync_Service-5.2.3.zip")).AbsoluteUri;
+
+            var extractor = new Downloader(url, Path.Combine(catalogue.UpdatePath, "sync.zip")).StartDownloadSynced();
+
+            Assert.Equal(1, extractor?.ItemCount);
+        }
+
+        [Fact]
         public async Task ServiceTask_DownloadPhaseFetchesAndExtractsTheService()
         {
             var catalogue = new Catalogue();
