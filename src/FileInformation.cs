@@ -11,8 +11,8 @@ namespace InstallWizard
 	public partial class FileInformation
 	{
 		/// <summary>
-		/// Relative to the scanned root folder with no leading separator, so it can be compared
-		/// directly with Models.File.Path.
+		/// The file's folder relative to the scanned root folder with no leading separator (empty
+		/// for a file in the root), so it can be compared directly with Models.File.Path.
 		/// </summary>
 		public string Path { get; set; }
 		public string Name { get; set; }
@@ -39,14 +39,14 @@ namespace InstallWizard
 			{
 				var md5 = MD5.Create();
 				// Skips the root plus one separator, e.g. root "C:\a" and file "C:\a\b\c.dll" give
-				// "b\c.dll". A root passed with a trailing separator would lose the first
-				// character.
-				var relativePath = file.Substring(path.Length + 1);
+				// "b\c.dll", stored as folder "b" and name "c.dll". A trailing separator on the root
+				// is not counted, so "C:\a\" gives the same.
+				var relativePath = file.Substring(path.TrimEnd('\\', '/').Length + 1);
 				var bytes = File.ReadAllBytes(file);
 				md5.TransformFinalBlock(bytes, 0, bytes.Length);
 
 				result.Add(new FileInformation(
-					relativePath,
+					System.IO.Path.GetDirectoryName(relativePath),
 					System.IO.Path.GetFileName(file),
 					BitConverter.ToString(md5.Hash).Replace("-", "").ToLower()
 				));

@@ -43,7 +43,8 @@ namespace InstallWizard.Tests
 
             var found = FileInformation.GetFileHashInfoForFolder(catalogue.UpdatePath);
             Assert.Equal(UpdatePathSettings.Software.Files.Select(x => Path.Combine(x.Path, x.Name) + ":" + x.Md5).OrderBy(x => x),
-                found.Select(x => x.Path + ":" + x.Md5).OrderBy(x => x));
+                found.Select(x => Path.Combine(x.Path, x.Name) + ":" + x.Md5).OrderBy(x => x));
+            Assert.All(UpdatePathSettings.Software.Files, file => Assert.Contains(found, x => x.Equals(file)));
             Assert.True(UpdatePathSettings.Software.CheckFolder(catalogue.UpdatePath));
         }
 
