@@ -89,7 +89,7 @@ namespace InstallWizard
 
 		public static void ShowErrorMessageBox(string text, string title)
 		{
-			MessageBox.Show(text, title, MessageBoxButton.OK, MessageBoxImage.Information);
+			MessageBox.Show(text, title, MessageBoxButton.OK, MessageBoxImage.Error);
 		}
 
 		public static MessageBoxResult ShowCheckInputMessageBox(params string[] errors)
@@ -817,7 +817,7 @@ namespace InstallWizard
 			}
 			try
 			{
-				var sub = Registry.LocalMachine.OpenSubKey(@"SOFTWARE");
+				var sub = Registry.CurrentUser.OpenSubKey(@"SOFTWARE");
 				if (sub != null)
 					subKeys.Add(sub);
 			}
@@ -826,7 +826,7 @@ namespace InstallWizard
 			}
 			try
 			{
-				var sub = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node");
+				var sub = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\WOW6432Node");
 				if (sub != null)
 					subKeys.Add(sub);
 			}
@@ -961,9 +961,11 @@ namespace InstallWizard
 				var sub1 = Registry.LocalMachine.OpenSubKey(@"SYSTEM\ControlSet001\Services\");
 				var path = sub1.GetSubKeyNames().FirstOrDefault(x => x.Contains(displayName));
 				if (path == null) return "";
-				// Returns the parent part of the matching service key name, with the "\??\" prefix
-				// turned into a backslash. Any error gives null, and no match gives an empty
-				// string.
+				// Returns the folder of the matching service's ImagePath, taken without quotes and
+				// arguments when quoted, with the "\??\" prefix turned into a backslash. Any error
+				// gives null, and no match gives an empty string.
+				path = (string)sub1.OpenSubKey(path).GetValue("ImagePath", "");
+				if (path.StartsWith("\"")) path = path.Split('"')[1];
 				return Path.GetDirectoryName(path.Replace(@"\??\", "\\"));
 			}
 			catch (Exception)
@@ -1094,19 +1096,11 @@ namespace InstallWizard
 		/// the name invalid, and an empty string never matches because of the "+".
 		/// </summary>
 		public static Regex instanceNameRegex = new Regex(@"^([a-z]|[0-9]|_)+$");
-		public static Regex sqlPwRegex = new Regex(@"^((?=.*[A-Z])(?=.*[a-z])(?=.*[0-9])(?=.*[!@#$%^&*_+:;<=>,.\\?\([^\)]+\)\{[^\)]+\}\[[^\)]+\]\/-])).{8,}$");
-		/// <summary>
-		/// Only letters a to p count here, so a password whose only lowercase letters lie in q to z
-		/// fails this check.
-		/// </summary>
-		public static Regex sqlPwLCRegex = new Regex(@"(?=.*[a-p]).*");
-		/// <summary>
-		/// Only letters A to P count here, so a password whose only uppercase letters lie in Q to Z
-		/// fails this check.
-		/// </summary>
-		public static Regex sqlPwUCRegex = new Regex(@"(?=.*[A-P]).*");
+		public static Regex sqlPwRegex = new Regex(@"^((?=.*[A-Z])(?=.*[a-z])(?=.*[0-9])(?=.*[!@#$%^&*_+:;<=>,.\\?()\{\}\[\]\/-])).{8,}$");
+		public static Regex sqlPwLCRegex = new Regex(@"(?=.*[a-z]).*");
+		public static Regex sqlPwUCRegex = new Regex(@"(?=.*[A-Z]).*");
 		public static Regex sqlPwNumericRegex = new Regex(@"(?=.*[0-9]).*");
-		public static Regex sqlPwSpecialRegex = new Regex(@"(?=.*[!@#$%^&*_+:;<=>,.\\?\([^\)]+\)\{[^\)]+\}\[[^\)]+\]\/-]).*");
+		public static Regex sqlPwSpecialRegex = new Regex(@"(?=.*[!@#$%^&*_+:;<=>,.\\?()\{\}\[\]\/-]).*");
 		/// <summary>
 		/// Same character set as the instance name pattern: lowercase, digits and underscore only,
 		/// and at least one character.
