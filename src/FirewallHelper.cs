@@ -97,7 +97,7 @@ namespace InstallWizard
         public bool RemoveRule(int port)
         {
             var rule = Instance.Rules
-            .Where(x => x.LocalPorts.Contains(port.ToString()));
+            .Where(x => x.LocalPorts?.Split(',').Contains(port.ToString()) ?? false);
             // No matching rule counts as success.
             if (rule.Count() == 0) return true;
             if (rule.Count() > 1)

@@ -78,9 +78,9 @@ namespace InstallWizard
         }
 
         /// <summary>
-        /// Each call opens the registry again, and the keys returned are never disposed.
+        /// Each call opens the registry again; the key opened for the check is disposed.
         /// </summary>
-        public bool IsInstalled => UninstallRegistryKey != null;
+        public bool IsInstalled { get { using (var key = UninstallRegistryKey) return key != null; } }
 
         /// <summary>
         /// This quotes UninstallKey and adds silent, no-restart switches.
@@ -140,10 +140,14 @@ namespace InstallWizard
         {
             get
             {
-                string imagePath = (string)ServiceRegistryKey?.GetValue(@"ImagePath", null);
+                string imagePath;
+                using (var key = ServiceRegistryKey)
+                    imagePath = (string)key?.GetValue(@"ImagePath", null);
                 // The text up to and including the last backslash of ImagePath is taken as the
                 // folder. For example, C:\App\svc.exe gives C:\App\. With no backslash, the result
-                // is an empty string. A quoted path keeps its leading quote.
+                // is an empty string. A quoted path is taken without its quotes and arguments.
+                if (imagePath?.StartsWith("\"") ?? false)
+                    imagePath = imagePath.Split('"')[1];
                 if (!string.IsNullOrWhiteSpace(imagePath))
                     return imagePath.Substring(0, imagePath.LastIndexOf('\\') + 1);
 
