@@ -43,8 +43,21 @@ namespace InstallWizard.Tests
 
             var found = FileInformation.GetFileHashInfoForFolder(catalogue.UpdatePath);
             Assert.Equal(UpdatePathSettings.Software.Files.Select(x => Path.Combine(x.Path, x.Name) + ":" + x.Md5).OrderBy(x => x),
-                found.Select(x => x.Path + ":" + x.Md5).OrderBy(x => x));
+                found.Select(x => Path.Combine(x.Path, x.Name) + ":" + x.Md5).OrderBy(x => x));
+            Assert.All(UpdatePathSettings.Software.Files, file => Assert.Contains(found, x => x.Equals(file)));
             Assert.True(UpdatePathSettings.Software.CheckFolder(catalogue.UpdatePath));
+        }
+
+        [Fact]
+        public void Downloader_SyncedDownloadWithoutExtractLocationReturnsItsExtractor()
+        {
+            var catalogue = new Catalogue();
+            catalogue.Add("Services", "Sync Service", "5.2.3", "Sync", ("sync.exe", "sync"));
+            var url = new Uri(Path.Combine(catalogue.Folder, "Sync_Service-5.2.3.zip")).AbsoluteUri;
+
+            var extractor = new Downloader(url, Path.Combine(catalogue.UpdatePath, "sync.zip")).StartDownloadSynced();
+
+            Assert.Equal(1, extractor?.ItemCount);
         }
 
         [Fact]
