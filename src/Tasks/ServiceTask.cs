@@ -161,8 +161,9 @@ namespace InstallWizard.Tasks
                 else
                 {
                     OnSetupProgressBar?.Invoke(null, string.Empty, 0, 0);
-                    // Completion continues in Downloader_OnDownloadCompleted, which starts the
-                    // extraction. DownloadFinished is raised only after extraction ends.
+                    // Completion continues in Downloader_OnDownloadCompleted, which reports a
+                    // failed or cancelled download or starts the extraction. DownloadFinished is
+                    // then raised after extraction ends.
                     await Service.Downloader.StartDownloadAsync();
                 }
             }
@@ -176,6 +177,13 @@ namespace InstallWizard.Tasks
         {
             try
             {
+                // A failed or cancelled download leaves no complete archive to extract.
+                if (e.Error != null || e.Cancelled)
+                {
+                    DownloadFinished?.Invoke(this, false);
+                    return;
+                }
+
                 OnSetupProgressBar?.Invoke(null, Properties.Resources.msgSetupProgessBarExtract, 0, 0);
                 Global.WriteDebugLog($"Download fertig: {TaskDisplayName}");
                 // These handlers are added each time a download completes. A second completion

@@ -75,6 +75,20 @@ namespace InstallWizard.Tests
         }
 
         [Fact]
+        public async Task FailedDownload_OfAServiceFetchedBefore_EndsWithFailure()
+        {
+            var catalogue = new Catalogue();
+            catalogue.Add("Services", "Sync Service", "5.2.3", "Sync", ("sync.exe", "sync"));
+            var service = Global.AvailableServices.Single();
+            Assert.True(await Download(new ServiceTask(service)));
+
+            File.Delete(Path.Combine(catalogue.UpdatePath, "Sync", "sync.exe"));
+            File.Delete(Path.Combine(catalogue.Folder, "Sync_Service-5.2.3.zip"));
+
+            Assert.False(await Download(new ServiceTask(service)));
+        }
+
+        [Fact]
         public void CheckFolder_FindsAFileWhoseMd5DoesNotMatch()
         {
             var catalogue = new Catalogue();
