@@ -111,6 +111,14 @@ namespace InstallWizard.Tasks
 
         private void DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            // A failed or cancelled download leaves no complete package to extract.
+            if (e.Error != null || e.Cancelled)
+            {
+                DownloadRunning = false;
+                DownloadFinished?.Invoke(this, false, null, null);
+                return;
+            }
+
             Global.WriteDebugLog(@"Downloaded SQL Client package.");
             Extract();
         }

@@ -164,6 +164,14 @@ namespace InstallWizard.Tasks
         {
             try
             {
+                // A failed or cancelled download leaves no complete zip to extract.
+                if (e.Error != null || e.Cancelled)
+                {
+                    DownloadRunning = false;
+                    DownloadFinished(this, false);
+                    return;
+                }
+
                 Global.WriteDebugLog("Update path: Download of update file completed");
 
                 //extract software source
