@@ -127,8 +127,8 @@ namespace InstallWizard.Tasks
                 // ImportLicense, so the loader runs even when the import fails.
                 ImportLicense(connString);
 
-                // RunLoaderExe catches its own errors, so DoUpdate reports success even when the
-                // loader or the wait fails.
+                // RunLoaderExe logs its errors and passes them on, so a failed loader or wait
+                // ends in the catch below and is reported as a failure.
                 RunLoaderExe();
 
                 MainTaskComplete = true;
@@ -237,11 +237,16 @@ namespace InstallWizard.Tasks
                 sql.CommandText = @"SELECT TaskRunState FROM.pMain_Job WHERE ID = (" +
                     @"    SELECT count(ID) FROM dbo.pMain_Job WHERE Type = N'Main')";
 
-                // Polls once a second with no timeout until the state text begins with "Success".
-                // A null scalar (no matching row or NULL state) throws on StartsWith, which ends
-                // the wait through the catch below.
+                // Polls once a second until the state text begins with "Success". A failed loader
+                // leaves update-failure.txt, which ends the wait as a failure. A null scalar (no
+                // matching row or NULL state) throws on StartsWith, which ends the wait through
+                // the catch below.
                 while (!((String)sql.ExecuteScalar()).StartsWith("Success"))
+                {
+                    if (File.Exists(Path.Combine(UpdatePathSettings.UpdatePathLocation, Global.Upd_v1002_Folder, "update-failure.txt")))
+                        throw new Exception("The database loader left update-failure.txt.");
                     System.Threading.Thread.Sleep(1000);
+                }
 
                 Global.WriteDebugLog("And now wait ended.");
             }
@@ -249,6 +254,7 @@ namespace InstallWizard.Tasks
             {
                 Global.WriteDebugLog("Error on Running Loader Exe");
                 Global.WriteErrorLog(ex);
+                throw;
             }
         }
 

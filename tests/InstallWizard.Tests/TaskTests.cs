@@ -89,6 +89,19 @@ namespace InstallWizard.Tests
         }
 
         [Fact]
+        public void PrepareUpdateTask_LoaderThatCannotStart_EndsWithFailure()
+        {
+            new Catalogue();
+            BackupDbSettings.CreateBackup = true;
+            var task = new PrepareUpdateTask();
+            bool? finished = null;
+            task.MainTaskFinished += (sender, result, customText, tag) => finished = result;
+
+            Assert.Equal(-1, task.DoUpdate());
+            Assert.False(finished);
+        }
+
+        [Fact]
         public void CheckFolder_FindsAFileWhoseMd5DoesNotMatch()
         {
             var catalogue = new Catalogue();
