@@ -91,11 +91,9 @@ namespace InstallWizard.Tasks
         {
             OnAdjustProgressBarValue.Invoke(this, 1, null, null);
 
-            finished++;
-
             // Fires exactly once, when the count reaches ServiceTasks.Count; with an empty list it
-            // never fires.
-            if (finished == ServiceTasks.Count)
+            // never fires. Children finish on their own threads, so the count goes up atomically.
+            if (System.Threading.Interlocked.Increment(ref finished) == ServiceTasks.Count)
             {
                 MainTaskFinished.Invoke(this, true, null);
                 MainTaskRunning = false;
