@@ -212,8 +212,8 @@ namespace InstallWizard.Tasks
         }
 
         /// <summary>
-        /// Returns the setup's exit code: 0 is success and -1 means an exception was thrown. On the
-        /// -1 path MainTaskFinished is not raised.
+        /// Returns the setup's exit code: 0 is success and -1 means an exception was thrown. The
+        /// result is also reported through MainTaskFinished.
         /// </summary>
         public int Install()
         {
@@ -229,8 +229,8 @@ namespace InstallWizard.Tasks
 
             var uninstall = HardcodedData.UninstallData.Get(Service);
             // An installed service is removed with its registered uninstall command before the new
-            // setup runs. If the uninstall throws, failure is reported but the install below still
-            // runs.
+            // setup runs. If the uninstall throws, failure is reported and the install below does
+            // not run.
             if (Service.ServiceInformation?.IsInstalled ?? false)
             {
                 try
@@ -256,6 +256,7 @@ namespace InstallWizard.Tasks
                     Global.WriteDebugLog(e);
                     MainTaskRunning = false;
                     MainTaskFinished?.Invoke(this, false);
+                    return -1;
                 }
             }
 
@@ -298,9 +299,11 @@ namespace InstallWizard.Tasks
                     exitcode = p.ExitCode;
                 }
 
+                MainTaskRunning = false;
                 if (exitcode == 0) 
                 {
                     Global.WriteDebugLog(string.Format("Setup {0} finished successfully with ExitCode: {1}", Service.DisplayName, exitcode));
+                    MainTaskComplete = true;
                     MainTaskFinished?.Invoke(this, true);
                 }
                 else {
@@ -310,8 +313,11 @@ namespace InstallWizard.Tasks
 
                 return exitcode;
             }
-            catch
+            catch (Exception e)
             {
+                Global.WriteErrorLog(e);
+                MainTaskRunning = false;
+                MainTaskFinished?.Invoke(this, false);
                 return -1;
             }
         }

@@ -89,6 +89,19 @@ namespace InstallWizard.Tests
         }
 
         [Fact]
+        public void ServiceTask_SetupThatCannotStart_EndsWithFailure()
+        {
+            new Catalogue().Add("Services", "Sync Service", "5.2.3", "Sync", ("sync.exe", "sync"));
+            var task = new ServiceTask(Global.AvailableServices.Single());
+            bool? finished = null;
+            task.MainTaskFinished += (sender, result, customText, tag) => finished = result;
+
+            Assert.Equal(-1, task.Install());
+            Assert.False(finished);
+            Assert.False(task.MainTaskRunning);
+        }
+
+        [Fact]
         public void PrepareUpdateTask_LoaderThatCannotStart_EndsWithFailure()
         {
             new Catalogue();
