@@ -279,12 +279,15 @@ namespace InstallWizard.Tasks
                     p.StartInfo.RedirectStandardOutput = true;
                     p.StartInfo.RedirectStandardInput = true;
                     p.StartInfo.StandardOutputEncoding = Encoding.Default;
-                    p.StartInfo.Arguments = "/C " + filename + " " + Service.Arguments;
+                    p.StartInfo.Arguments = "/C \"\"" + filename + "\" " + Service.Arguments;
                     
                     // A service that was registered before is reinstalled into the folder recorded
                     // in its uninstall data.
                     if (serviceAllreadyRegistered && !string.IsNullOrWhiteSpace(serviceFolder))
                         p.StartInfo.Arguments += " /TARGETPATH=\"" + serviceFolder.Replace("\"", "") + "\"";
+                    // cmd drops the first and the last quote of the line, so the quoted setup path
+                    // and its arguments are wrapped in one more pair.
+                    p.StartInfo.Arguments += "\"";
                     
                     Global.WriteDebugLog(string.Format("StartInfo.Arguments = " + p.StartInfo.Arguments));
                     p.OutputDataReceived += Process_OutputDataReceived;
