@@ -413,7 +413,7 @@ namespace InstallWizard.Tasks
                         Process p = new Process();
                         // A 32-bit process on 64-bit Windows is redirected from System32 to
                         // SysWOW64. SysNative reaches the 64-bit dism.
-                        p.StartInfo.FileName = ToolBox.Is32BitProcess ? @"%windir%\SysNative\dism.exe" : "dism.exe ";
+                        p.StartInfo.FileName = ToolBox.Is32BitProcess ? Environment.ExpandEnvironmentVariables(@"%windir%\SysNative\dism.exe") : "dism.exe ";
                         p.StartInfo.Arguments = "/online /enable-feature /featurename:" + id;
                         p.StartInfo.UseShellExecute = false;
                         p.StartInfo.RedirectStandardError = true;
@@ -431,6 +431,7 @@ namespace InstallWizard.Tasks
                             sum_exitcode_nok++;
 
                         Global.WriteDebugLog(string.Format("{0}/{1} Install IIS Feature finished. ExitCode: {2}", z, features.Count, p.ExitCode));
+                        p.Dispose();
                     }
                     catch (Exception e)
                     {
@@ -504,7 +505,7 @@ namespace InstallWizard.Tasks
                 if (WebClientSettings.Certificate == null)
                     site = server.Sites.Add(WebClientSettings.WebsiteName, "http", "*:" + WebClientSettings.Port.ToString() + ":", Path.Combine(WebClientSettings.TargetPath, WebClientSettings.WebsiteName));
                 else
-                    site = server.Sites.Add(WebClientSettings.WebsiteName, "*:" + WebClientSettings.Port.ToString() + ":", WebClientSettings.TargetPath, WebClientSettings.Certificate.GetHash());
+                    site = server.Sites.Add(WebClientSettings.WebsiteName, "*:" + WebClientSettings.Port.ToString() + ":", folder, WebClientSettings.Certificate.GetHash());
 
                 // Changes made through ServerManager exist only in memory until CommitChanges, so
                 // the pool must be added and assigned before the commit below.
