@@ -222,7 +222,7 @@ namespace InstallWizard.Tasks
 				// Registry and ini settings are written before the database is opened. Both
 				// methods only log their errors, so neither can fail the task.
 				SetRegistryKey();
-				SetDefaultIni(server, database, winAuth, username, password);
+				SetDefaultIni(server, database, winAuth, username, password, updatePath);
 
 
 				
@@ -307,7 +307,7 @@ namespace InstallWizard.Tasks
 			}
 		}
 
-		private void SetDefaultIni(string hostname, string database, bool winAuth, string username, string password)
+		private void SetDefaultIni(string hostname, string database, bool winAuth, string username, string password, string updatePath)
 		{
 			try
 			{
@@ -337,7 +337,7 @@ namespace InstallWizard.Tasks
 					$"PasswordEncryption={(winAuth ? "Off" : "On")}",
 					"FallBackLanguage=English"
 				};
-				var saveTo = Path.Combine(Settings.UpdatePathSettings.UpdatePathLocation, @"Amtangee\Cloud\SDK", "DefaultIni.dat");
+				var saveTo = Path.Combine(updatePath, @"Amtangee\Cloud\SDK", "DefaultIni.dat");
 				// Any existing file is overwritten. Every failure here is only logged and does not
 				// stop the task.
 				File.WriteAllText(saveTo, string.Join(Environment.NewLine, lines));
