@@ -313,10 +313,10 @@ namespace InstallWizard.Tasks
 			{
                 Global.WriteDebugLog("Creating new DefaultIni.dat ...");
 
-                // The ".\" prefix is tested before "." so that the longer prefix is stripped
-                // first. A leading dot or backslash is replaced by this machine's name.
+                // A leading dot or backslash is replaced by this machine's name. For ".\" only the
+                // dot is replaced, so ".\SQLEXPRESS" becomes MACHINE\SQLEXPRESS.
                 if (hostname.StartsWith(@".\"))
-					hostname = Environment.MachineName + hostname.Substring(@".\".Length);
+					hostname = Environment.MachineName + hostname.Substring(1);
 				else if (hostname.StartsWith(@"\"))
 					hostname = Environment.MachineName + hostname.Substring(@"\".Length);
 				else if (hostname.StartsWith("."))

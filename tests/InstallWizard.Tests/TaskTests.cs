@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using AMTANGEE.Cloud.SoftwareService;
 using InstallWizard.Settings;
@@ -99,6 +100,19 @@ namespace InstallWizard.Tests
             Assert.Equal(-1, task.Install());
             Assert.False(finished);
             Assert.False(task.MainTaskRunning);
+        }
+
+        [Fact]
+        public void CreateDbTask_DefaultIni_NamesTheLocalInstanceOnThisMachine()
+        {
+            var catalogue = new Catalogue();
+            var sdk = Path.Combine(catalogue.UpdatePath, @"Amtangee\Cloud\SDK");
+            Directory.CreateDirectory(sdk);
+
+            typeof(CreateDbTask).GetMethod("SetDefaultIni", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(new CreateDbTask(), new object[] { @".\SQLEXPRESS", "Neu", true, "", "", catalogue.UpdatePath });
+
+            Assert.Contains($@"Hostname={Environment.MachineName}\SQLEXPRESS", File.ReadAllLines(Path.Combine(sdk, "DefaultIni.dat")));
         }
 
         [Fact]
