@@ -465,7 +465,7 @@ namespace InstallWizard.Tasks
 
 			try
 			{
-				save.Invoke(device, new object[] { });
+				device.GetType().GetMethod("Save").Invoke(device, new object[] { });
 			}
 			catch (Exception ex)
 			{
