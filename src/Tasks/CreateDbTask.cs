@@ -536,6 +536,7 @@ namespace InstallWizard.Tasks
 						Global.WriteDebugLog("Could not set Version in Registry: " + key.Name);
 						Global.WriteErrorLog(ex);
 					}
+					key.Close();
 				}
 			}
 			catch (Exception ex)

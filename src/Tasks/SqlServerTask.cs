@@ -67,9 +67,9 @@ namespace InstallWizard.Tasks
             try
             {
                 DownloadRunning = true;
-                // A still-running file check must finish first because it decides
+                // A started file check must finish first because it decides
                 // SqlServerAlreadyDownloaded, which is read right after.
-                if (SqlServerInstallSettings.FileCheckTask.Status == TaskStatus.Running)
+                if (SqlServerInstallSettings.FileCheckTask.Status == TaskStatus.Running || SqlServerInstallSettings.FileCheckTask.Status == TaskStatus.WaitingToRun)
                 {
                     OnSetupProgressBar?.Invoke(this, "Überprüfe lokale Daten", 1, -1);
                     SqlServerInstallSettings.FileCheckTask.Wait();

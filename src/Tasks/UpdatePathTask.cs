@@ -90,8 +90,8 @@ namespace InstallWizard.Tasks
             {
                 DownloadRunning = true;
 
-                //if the update file check is still running then wait for it to finish to not interrupt the compare process
-                if (UpdatePathSettings.FileCheckTask.Status == TaskStatus.Running)
+                //if the update file check is started or still running then wait for it to finish to not interrupt the compare process
+                if (UpdatePathSettings.FileCheckTask.Status == TaskStatus.Running || UpdatePathSettings.FileCheckTask.Status == TaskStatus.WaitingToRun)
                 {
                     OnSetupProgressBar?.Invoke(this, "update file check", 1);
                     UpdatePathSettings.FileCheckTask.Wait();
@@ -128,12 +128,12 @@ namespace InstallWizard.Tasks
 
                     foreach (string folder in Directory.GetDirectories(UpdatePathSettings.UpdatePathLocation).Where(x => !x.EndsWith("Backup")))
                     {
-                        Directory.Move(folder, Path.Combine(backupFolder, folder.Substring((UpdatePathSettings.UpdatePathLocation.Length + 1))));
+                        Directory.Move(folder, Path.Combine(backupFolder, Path.GetFileName(folder)));
                     }
 
                     foreach (string file in Directory.GetFiles(UpdatePathSettings.UpdatePathLocation))
                     {
-                        File.Move(file, Path.Combine(backupFolder, file.Substring((UpdatePathSettings.UpdatePathLocation.Length + 1))));
+                        File.Move(file, Path.Combine(backupFolder, Path.GetFileName(file)));
                     }
                 }
 
