@@ -141,7 +141,7 @@ namespace InstallWizard.Tasks
 
         /// <summary>
         /// This is async void, so nothing can await it or see its exceptions. Every failure must be
-        /// caught and logged here.
+        /// caught, logged and reported here.
         /// </summary>
         private async void DoDownload()
         {
@@ -170,6 +170,7 @@ namespace InstallWizard.Tasks
             catch (Exception e)
             {
                 Global.WriteErrorLog(e);
+                DownloadFinished?.Invoke(this, false);
             }
         }
 

@@ -90,6 +90,17 @@ namespace InstallWizard.Tests
         }
 
         [Fact]
+        public async Task ServiceTask_FileCheckThatThrows_EndsTheDownloadWithFailure()
+        {
+            new Catalogue().Add("Services", "Sync Service", "5.2.3", "Sync", ("sync.exe", "sync"));
+            var service = Global.AvailableServices.Single();
+            // A listed file without a path, as a catalogue entry that leaves out its Path gives.
+            service.Files.Single().Path = null;
+
+            Assert.False(await Download(new ServiceTask(service)));
+        }
+
+        [Fact]
         public void ServiceTask_SetupThatCannotStart_EndsWithFailure()
         {
             new Catalogue().Add("Services", "Sync Service", "5.2.3", "Sync", ("sync.exe", "sync"));
