@@ -222,7 +222,7 @@ namespace InstallWizard.Tasks
 				// Registry and ini settings are written before the database is opened. Both
 				// methods only log their errors, so neither can fail the task.
 				SetRegistryKey();
-				SetDefaultIni(server, database, winAuth, username, password);
+				SetDefaultIni(server, database, winAuth, username, password, updatePath);
 
 
 				
@@ -307,16 +307,16 @@ namespace InstallWizard.Tasks
 			}
 		}
 
-		private void SetDefaultIni(string hostname, string database, bool winAuth, string username, string password)
+		private void SetDefaultIni(string hostname, string database, bool winAuth, string username, string password, string updatePath)
 		{
 			try
 			{
                 Global.WriteDebugLog("Creating new DefaultIni.dat ...");
 
-                // The ".\" prefix is tested before "." so that the longer prefix is stripped
-                // first. A leading dot or backslash is replaced by this machine's name.
+                // A leading dot or backslash is replaced by this machine's name. For ".\" only the
+                // dot is replaced, so ".\SQLEXPRESS" becomes MACHINE\SQLEXPRESS.
                 if (hostname.StartsWith(@".\"))
-					hostname = Environment.MachineName + hostname.Substring(@".\".Length);
+					hostname = Environment.MachineName + hostname.Substring(1);
 				else if (hostname.StartsWith(@"\"))
 					hostname = Environment.MachineName + hostname.Substring(@"\".Length);
 				else if (hostname.StartsWith("."))
@@ -337,7 +337,7 @@ namespace InstallWizard.Tasks
 					$"PasswordEncryption={(winAuth ? "Off" : "On")}",
 					"FallBackLanguage=English"
 				};
-				var saveTo = Path.Combine(Settings.UpdatePathSettings.UpdatePathLocation, @"Amtangee\Cloud\SDK", "DefaultIni.dat");
+				var saveTo = Path.Combine(updatePath, @"Amtangee\Cloud\SDK", "DefaultIni.dat");
 				// Any existing file is overwritten. Every failure here is only logged and does not
 				// stop the task.
 				File.WriteAllText(saveTo, string.Join(Environment.NewLine, lines));
@@ -465,7 +465,7 @@ namespace InstallWizard.Tasks
 
 			try
 			{
-				save.Invoke(device, new object[] { });
+				device.GetType().GetMethod("Save").Invoke(device, new object[] { });
 			}
 			catch (Exception ex)
 			{
@@ -536,6 +536,7 @@ namespace InstallWizard.Tasks
 						Global.WriteDebugLog("Could not set Version in Registry: " + key.Name);
 						Global.WriteErrorLog(ex);
 					}
+					key.Close();
 				}
 			}
 			catch (Exception ex)

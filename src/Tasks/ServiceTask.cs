@@ -141,7 +141,7 @@ namespace InstallWizard.Tasks
 
         /// <summary>
         /// This is async void, so nothing can await it or see its exceptions. Every failure must be
-        /// caught and logged here.
+        /// caught, logged and reported here.
         /// </summary>
         private async void DoDownload()
         {
@@ -161,14 +161,16 @@ namespace InstallWizard.Tasks
                 else
                 {
                     OnSetupProgressBar?.Invoke(null, string.Empty, 0, 0);
-                    // Completion continues in Downloader_OnDownloadCompleted, which starts the
-                    // extraction. DownloadFinished is raised only after extraction ends.
+                    // Completion continues in Downloader_OnDownloadCompleted, which reports a
+                    // failed or cancelled download or starts the extraction. DownloadFinished is
+                    // then raised after extraction ends.
                     await Service.Downloader.StartDownloadAsync();
                 }
             }
             catch (Exception e)
             {
                 Global.WriteErrorLog(e);
+                DownloadFinished?.Invoke(this, false);
             }
         }
 
@@ -176,6 +178,13 @@ namespace InstallWizard.Tasks
         {
             try
             {
+                // A failed or cancelled download leaves no complete archive to extract.
+                if (e.Error != null || e.Cancelled)
+                {
+                    DownloadFinished?.Invoke(this, false);
+                    return;
+                }
+
                 OnSetupProgressBar?.Invoke(null, Properties.Resources.msgSetupProgessBarExtract, 0, 0);
                 Global.WriteDebugLog($"Download fertig: {TaskDisplayName}");
                 // These handlers are added each time a download completes. A second completion
@@ -204,8 +213,8 @@ namespace InstallWizard.Tasks
         }
 
         /// <summary>
-        /// Returns the setup's exit code: 0 is success and -1 means an exception was thrown. On the
-        /// -1 path MainTaskFinished is not raised.
+        /// Returns the setup's exit code: 0 is success and -1 means an exception was thrown. The
+        /// result is also reported through MainTaskFinished.
         /// </summary>
         public int Install()
         {
@@ -221,8 +230,8 @@ namespace InstallWizard.Tasks
 
             var uninstall = HardcodedData.UninstallData.Get(Service);
             // An installed service is removed with its registered uninstall command before the new
-            // setup runs. If the uninstall throws, failure is reported but the install below still
-            // runs.
+            // setup runs. If the uninstall throws, failure is reported and the install below does
+            // not run.
             if (Service.ServiceInformation?.IsInstalled ?? false)
             {
                 try
@@ -248,6 +257,7 @@ namespace InstallWizard.Tasks
                     Global.WriteDebugLog(e);
                     MainTaskRunning = false;
                     MainTaskFinished?.Invoke(this, false);
+                    return -1;
                 }
             }
 
@@ -270,12 +280,15 @@ namespace InstallWizard.Tasks
                     p.StartInfo.RedirectStandardOutput = true;
                     p.StartInfo.RedirectStandardInput = true;
                     p.StartInfo.StandardOutputEncoding = Encoding.Default;
-                    p.StartInfo.Arguments = "/C " + filename + " " + Service.Arguments;
+                    p.StartInfo.Arguments = "/C \"\"" + filename + "\" " + Service.Arguments;
                     
                     // A service that was registered before is reinstalled into the folder recorded
                     // in its uninstall data.
                     if (serviceAllreadyRegistered && !string.IsNullOrWhiteSpace(serviceFolder))
                         p.StartInfo.Arguments += " /TARGETPATH=\"" + serviceFolder.Replace("\"", "") + "\"";
+                    // cmd drops the first and the last quote of the line, so the quoted setup path
+                    // and its arguments are wrapped in one more pair.
+                    p.StartInfo.Arguments += "\"";
                     
                     Global.WriteDebugLog(string.Format("StartInfo.Arguments = " + p.StartInfo.Arguments));
                     p.OutputDataReceived += Process_OutputDataReceived;
@@ -290,9 +303,11 @@ namespace InstallWizard.Tasks
                     exitcode = p.ExitCode;
                 }
 
+                MainTaskRunning = false;
                 if (exitcode == 0) 
                 {
                     Global.WriteDebugLog(string.Format("Setup {0} finished successfully with ExitCode: {1}", Service.DisplayName, exitcode));
+                    MainTaskComplete = true;
                     MainTaskFinished?.Invoke(this, true);
                 }
                 else {
@@ -302,8 +317,11 @@ namespace InstallWizard.Tasks
 
                 return exitcode;
             }
-            catch
+            catch (Exception e)
             {
+                Global.WriteErrorLog(e);
+                MainTaskRunning = false;
+                MainTaskFinished?.Invoke(this, false);
                 return -1;
             }
         }
@@ -396,7 +414,7 @@ namespace InstallWizard.Tasks
                         Process p = new Process();
                         // A 32-bit process on 64-bit Windows is redirected from System32 to
                         // SysWOW64. SysNative reaches the 64-bit dism.
-                        p.StartInfo.FileName = ToolBox.Is32BitProcess ? @"%windir%\SysNative\dism.exe" : "dism.exe ";
+                        p.StartInfo.FileName = ToolBox.Is32BitProcess ? Environment.ExpandEnvironmentVariables(@"%windir%\SysNative\dism.exe") : "dism.exe ";
                         p.StartInfo.Arguments = "/online /enable-feature /featurename:" + id;
                         p.StartInfo.UseShellExecute = false;
                         p.StartInfo.RedirectStandardError = true;
@@ -414,6 +432,7 @@ namespace InstallWizard.Tasks
                             sum_exitcode_nok++;
 
                         Global.WriteDebugLog(string.Format("{0}/{1} Install IIS Feature finished. ExitCode: {2}", z, features.Count, p.ExitCode));
+                        p.Dispose();
                     }
                     catch (Exception e)
                     {
@@ -487,7 +506,7 @@ namespace InstallWizard.Tasks
                 if (WebClientSettings.Certificate == null)
                     site = server.Sites.Add(WebClientSettings.WebsiteName, "http", "*:" + WebClientSettings.Port.ToString() + ":", Path.Combine(WebClientSettings.TargetPath, WebClientSettings.WebsiteName));
                 else
-                    site = server.Sites.Add(WebClientSettings.WebsiteName, "*:" + WebClientSettings.Port.ToString() + ":", WebClientSettings.TargetPath, WebClientSettings.Certificate.GetHash());
+                    site = server.Sites.Add(WebClientSettings.WebsiteName, "*:" + WebClientSettings.Port.ToString() + ":", folder, WebClientSettings.Certificate.GetHash());
 
                 // Changes made through ServerManager exist only in memory until CommitChanges, so
                 // the pool must be added and assigned before the commit below.

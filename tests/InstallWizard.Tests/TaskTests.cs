@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using AMTANGEE.Cloud.SoftwareService;
 using InstallWizard.Settings;
@@ -85,6 +86,70 @@ namespace InstallWizard.Tests
             File.Delete(Path.Combine(catalogue.Folder, "Client-5.2.4.zip"));
             ChooseClientSoftware();
             Assert.False(await Download(new UpdatePathTask()));
+        }
+
+        [Fact]
+        public async Task FailedDownload_OfAServiceFetchedBefore_EndsWithFailure()
+        {
+            var catalogue = new Catalogue();
+            catalogue.Add("Services", "Sync Service", "5.2.3", "Sync", ("sync.exe", "sync"));
+            var service = Global.AvailableServices.Single();
+            Assert.True(await Download(new ServiceTask(service)));
+
+            File.Delete(Path.Combine(catalogue.UpdatePath, "Sync", "sync.exe"));
+            File.Delete(Path.Combine(catalogue.Folder, "Sync_Service-5.2.3.zip"));
+
+            Assert.False(await Download(new ServiceTask(service)));
+        }
+
+        [Fact]
+        public async Task ServiceTask_FileCheckThatThrows_EndsTheDownloadWithFailure()
+        {
+            new Catalogue().Add("Services", "Sync Service", "5.2.3", "Sync", ("sync.exe", "sync"));
+            var service = Global.AvailableServices.Single();
+            // A listed file without a path, as a catalogue entry that leaves out its Path gives.
+            service.Files.Single().Path = null;
+
+            Assert.False(await Download(new ServiceTask(service)));
+        }
+
+        [Fact]
+        public void ServiceTask_SetupThatCannotStart_EndsWithFailure()
+        {
+            new Catalogue().Add("Services", "Sync Service", "5.2.3", "Sync", ("sync.exe", "sync"));
+            var task = new ServiceTask(Global.AvailableServices.Single());
+            bool? finished = null;
+            task.MainTaskFinished += (sender, result, customText, tag) => finished = result;
+
+            Assert.Equal(-1, task.Install());
+            Assert.False(finished);
+            Assert.False(task.MainTaskRunning);
+        }
+
+        [Fact]
+        public void CreateDbTask_DefaultIni_NamesTheLocalInstanceOnThisMachine()
+        {
+            var catalogue = new Catalogue();
+            var sdk = Path.Combine(catalogue.UpdatePath, @"Amtangee\Cloud\SDK");
+            Directory.CreateDirectory(sdk);
+
+            typeof(CreateDbTask).GetMethod("SetDefaultIni", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(new CreateDbTask(), new object[] { @".\SQLEXPRESS", "Neu", true, "", "", catalogue.UpdatePath });
+
+            Assert.Contains($@"Hostname={Environment.MachineName}\SQLEXPRESS", File.ReadAllLines(Path.Combine(sdk, "DefaultIni.dat")));
+        }
+
+        [Fact]
+        public void PrepareUpdateTask_LoaderThatCannotStart_EndsWithFailure()
+        {
+            new Catalogue();
+            BackupDbSettings.CreateBackup = true;
+            var task = new PrepareUpdateTask();
+            bool? finished = null;
+            task.MainTaskFinished += (sender, result, customText, tag) => finished = result;
+
+            Assert.Equal(-1, task.DoUpdate());
+            Assert.False(finished);
         }
 
         [Fact]
