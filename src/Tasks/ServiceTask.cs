@@ -161,9 +161,9 @@ namespace InstallWizard.Tasks
                 else
                 {
                     OnSetupProgressBar?.Invoke(null, string.Empty, 0, 0);
-                    // Completion continues in Downloader_OnDownloadCompleted, which reports a
-                    // failed or cancelled download or starts the extraction. DownloadFinished is
-                    // then raised after extraction ends.
+                    // Completion continues in Downloader_OnDownloadCompleted, which starts the
+                    // extraction. DownloadFinished is raised only after extraction ends; a failed
+                    // or cancelled download throws here and is reported below.
                     await Service.Downloader.StartDownloadAsync();
                 }
             }
@@ -178,12 +178,10 @@ namespace InstallWizard.Tasks
         {
             try
             {
-                // A failed or cancelled download leaves no complete archive to extract.
+                // A failed or cancelled download leaves no complete archive to extract. The awaited
+                // StartDownloadAsync in DoDownload throws for it, and DoDownload reports it.
                 if (e.Error != null || e.Cancelled)
-                {
-                    DownloadFinished?.Invoke(this, false);
                     return;
-                }
 
                 OnSetupProgressBar?.Invoke(null, Properties.Resources.msgSetupProgessBarExtract, 0, 0);
                 Global.WriteDebugLog($"Download fertig: {TaskDisplayName}");
