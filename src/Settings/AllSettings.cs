@@ -1,20 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
-using System.Text;
-using System.Windows;
-using System.Xml;
 using Microsoft.Data.SqlClient;
-using System.ServiceProcess;
-using Microsoft.SqlServer.Management.Smo;
 using System.Data;
-using System.Security.Principal;
-using System.Data.Sql;
-using System.Data.SqlTypes;
-using System.Security.Cryptography;
 
 namespace InstallWizard.Settings
 {

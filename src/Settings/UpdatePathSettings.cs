@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using InstallWizard.Settings;
 
 namespace InstallWizard.Settings {
     /// <summary>

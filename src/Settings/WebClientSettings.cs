@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Security.Cryptography.X509Certificates;
 
 namespace InstallWizard.Settings {
     /// <summary>
