@@ -79,9 +79,8 @@ namespace InstallWizard.Settings {
                 ret = FileInformation.CheckFolder(ChosenSqlServer, Path.Combine(UpdatePathSettings.UpdatePathLocation, "SqlServer"));
             }
 
-            bool result = ret;
-            SqlServerAlreadyDownloaded = result;
-            return result;
+            SqlServerAlreadyDownloaded = ret;
+            return ret;
         }
 
 

@@ -75,12 +75,11 @@ namespace InstallWizard.Settings {
                 ret = FileInformation.CheckFolder(sw, UpdatePathLocation);
             }
 
-            bool result = ret;
             // DownloadUpdatepath is the inverse of the check: files already present means no
             // download. No software or no files means a download is flagged.
-            DownloadUpdatepath = result ? false : true;
+            DownloadUpdatepath = ret ? false : true;
             Global.WriteDebugLog("UpdatePAth => Download???? " + DownloadUpdatepath.ToString());
-            return result;
+            return ret;
         }
 
 
