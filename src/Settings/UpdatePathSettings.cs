@@ -77,7 +77,7 @@ namespace InstallWizard.Settings {
 
             // DownloadUpdatepath is the inverse of the check: files already present means no
             // download. No software or no files means a download is flagged.
-            DownloadUpdatepath = ret ? false : true;
+            DownloadUpdatepath = !ret;
             Global.WriteDebugLog("UpdatePAth => Download???? " + DownloadUpdatepath.ToString());
             return ret;
         }
