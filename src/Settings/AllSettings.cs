@@ -309,8 +309,8 @@ namespace InstallWizard.Settings
                 NeedsDbUpdate = false;
                 return null;
             }
-            int version = Extensions.CompareVersions(UpdatePathSettings.Software.Version, currentDbVersion);
-            return NeedsDbUpdate = (version == 1);
+            int comparison = Extensions.CompareVersions(UpdatePathSettings.Software.Version, currentDbVersion);
+            return NeedsDbUpdate = (comparison == 1);
         }
     }
 
