@@ -52,15 +52,15 @@ namespace InstallWizard.Settings {
         /// Returns an empty list when none qualify.
         /// </summary>
         public static List<CertDetails> GetCerts() {
-            List<CertDetails> l = new List<CertDetails>();
+            List<CertDetails> certs = new List<CertDetails>();
             foreach (X509Certificate2 cert in Global.SslCertStore.Certificates) {
                 if (!cert.HasPrivateKey) {
                     continue;
                 }
 
-                l.Add(new CertDetails(cert));
+                certs.Add(new CertDetails(cert));
             }
-            return l;
+            return certs;
         }
 
         /// <summary>
