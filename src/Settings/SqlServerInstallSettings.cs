@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
-using InstallWizard.Settings;
 
 namespace InstallWizard.Settings {
     /// <summary>
@@ -80,9 +79,8 @@ namespace InstallWizard.Settings {
                 ret = FileInformation.CheckFolder(ChosenSqlServer, Path.Combine(UpdatePathSettings.UpdatePathLocation, "SqlServer"));
             }
 
-            bool result = ret;
-            SqlServerAlreadyDownloaded = result;
-            return result;
+            SqlServerAlreadyDownloaded = ret;
+            return ret;
         }
 
 

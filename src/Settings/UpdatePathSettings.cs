@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using InstallWizard.Settings;
 
 namespace InstallWizard.Settings {
     /// <summary>
@@ -76,12 +75,11 @@ namespace InstallWizard.Settings {
                 ret = FileInformation.CheckFolder(sw, UpdatePathLocation);
             }
 
-            bool result = ret;
             // DownloadUpdatepath is the inverse of the check: files already present means no
             // download. No software or no files means a download is flagged.
-            DownloadUpdatepath = result ? false : true;
+            DownloadUpdatepath = !ret;
             Global.WriteDebugLog("UpdatePAth => Download???? " + DownloadUpdatepath.ToString());
-            return result;
+            return ret;
         }
 
 
