@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 using InstallWizard;
 using InstallWizard.Settings;
 using AMTANGEE.Cloud.IdentityService.Models;

@@ -1,14 +1,11 @@
-using Microsoft.Win32;
 using Microsoft.SqlServer.Management.Smo;
 using System;
 using System.Collections.Generic;
 using System.ServiceProcess;
 using System.Windows.Controls;
 using InstallWizard.Tasks;
-using InstallWizard.Settings;
 using System.Linq;
 using System.Threading.Tasks;
-using InstallWizard.Controls;
 
 namespace InstallWizard.Controls
 {

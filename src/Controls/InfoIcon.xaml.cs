@@ -1,7 +1,5 @@
 using System;
-using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Input;
 using System.Windows.Media.Imaging;
 
 namespace InstallWizard.Controls
