@@ -129,26 +129,19 @@ namespace InstallWizard.Controls
 
         public async Task<bool> DoYourThing()
         {
-            try
+            // Closing the main window ends the wizard; returning false keeps it from moving to
+            // the next page.
+            if (RbAbortInstall.IsChecked == true)
             {
-                // Closing the main window ends the wizard; returning false keeps it from moving to
-                // the next page.
-                if (RbAbortInstall.IsChecked == true)
-                {
-                    System.Windows.Application.Current.MainWindow.Close();
-                    return false;
-                }
+                System.Windows.Application.Current.MainWindow.Close();
+                return false;
+            }
 
-                // To disable another backup try as there already is one
-                BackupDbSettings.BackupCreated = false;
-                // AlreadyBackedUp marks the backup step as handled even though BackupCreated stays
-                // false.
-                BackupDbSettings.AlreadyBackedUp = true;
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            // To disable another backup try as there already is one
+            BackupDbSettings.BackupCreated = false;
+            // AlreadyBackedUp marks the backup step as handled even though BackupCreated stays
+            // false.
+            BackupDbSettings.AlreadyBackedUp = true;
 
             return true;
         }
