@@ -148,10 +148,10 @@ namespace InstallWizard.Controls
                 if (string.IsNullOrWhiteSpace(this.sqlServerHostName))
                     this.sqlServerHostName = (string)new SqlCommand("SELECT CAST(SERVERPROPERTY('MachineName') AS NVARCHAR(128))", Global.SqlConnection).ExecuteScalar();
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
                 Global.WriteDebugLog("Konnte Machine Name des SQL-Servers nicht lesen.");
-                Global.WriteErrorLog(ex3);
+                Global.WriteErrorLog(ex);
             }
             // For a remote server the browse button is hidden, since a local file dialog would
             // pick a path on this machine and not on the server.

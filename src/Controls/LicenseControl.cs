@@ -84,9 +84,9 @@ namespace InstallWizard.Controls
                     return wc.DownloadString(eulaUrl);
                 }
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                Global.WriteErrorLog(x, MethodBase.GetCurrentMethod(), eulaUrl);
+                Global.WriteErrorLog(ex, MethodBase.GetCurrentMethod(), eulaUrl);
                 return null;
             }
         }
