@@ -75,7 +75,7 @@ namespace InstallWizard.Controls
             try
             {
                 if (backupTarget == null)
-                    backupTarget = IO.Path.Combine(UpdatePathSettings.UpdatePathLocation, "Backup", "AMTANGEE-Backup-" + DateTime.Now.ToString("yyyy-MM-dd") + ".bak");
+                    backupTarget = IO.Path.Combine(UpdatePathSettings.UpdatePathLocation, Constants.BackupLocation, "AMTANGEE-Backup-" + DateTime.Now.ToString("yyyy-MM-dd") + ".bak");
 
                 Instance = new Server(new ServerConnection(Global.SqlConnection));
                 // Zero means no statement timeout, so a large database backup is never cut off by
