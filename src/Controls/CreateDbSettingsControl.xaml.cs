@@ -120,7 +120,7 @@ namespace InstallWizard.Controls
         #endregion
 
         #region events
-        private void TextBlock_LostFocus(object sender, RoutedEventArgs e)
+        private void TbPassword_LostFocus(object sender, RoutedEventArgs e)
         {
             // The reminder to keep the password shows only once something has been typed. Clearing
             // the field hides it again.
