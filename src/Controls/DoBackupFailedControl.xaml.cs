@@ -1,15 +1,10 @@
-using Microsoft.Win32;
 using Microsoft.SqlServer.Management.Smo;
 using System;
 using System.Collections.Generic;
-using System.ServiceProcess;
 using System.Windows.Controls;
-using InstallWizard.Tasks;
 using InstallWizard.Settings;
-using System.Linq;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using InstallWizard.Controls;
 
 namespace InstallWizard.Controls
 {
@@ -134,26 +129,19 @@ namespace InstallWizard.Controls
 
         public async Task<bool> DoYourThing()
         {
-            try
+            // Closing the main window ends the wizard; returning false keeps it from moving to
+            // the next page.
+            if (RbAbortInstall.IsChecked == true)
             {
-                // Closing the main window ends the wizard; returning false keeps it from moving to
-                // the next page.
-                if (RbAbortInstall.IsChecked == true)
-                {
-                    System.Windows.Application.Current.MainWindow.Close();
-                    return false;
-                }
+                System.Windows.Application.Current.MainWindow.Close();
+                return false;
+            }
 
-                // To disable another backup try as there already is one
-                BackupDbSettings.BackupCreated = false;
-                // AlreadyBackedUp marks the backup step as handled even though BackupCreated stays
-                // false.
-                BackupDbSettings.AlreadyBackedUp = true;
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            // To disable another backup try as there already is one
+            BackupDbSettings.BackupCreated = false;
+            // AlreadyBackedUp marks the backup step as handled even though BackupCreated stays
+            // false.
+            BackupDbSettings.AlreadyBackedUp = true;
 
             return true;
         }
