@@ -8,7 +8,6 @@ namespace InstallWizard
   using System.Reflection;
   using System.Windows.Controls;
   using System.Windows.Media.Imaging;
-  using InstallWizard.Properties;
   using InstallWizard.Sections;
 
 

@@ -4,7 +4,6 @@ using System.Data;
 using System.Data.Sql;
 using Microsoft.Data.SqlClient;
 using System.Linq;
-using System.Management;
 using System.Net.NetworkInformation;
 using System.ServiceProcess;
 using System.Threading.Tasks;
@@ -12,7 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using InstallWizard.Settings;
-using Microsoft.Win32;
 
 namespace InstallWizard.Controls
 {

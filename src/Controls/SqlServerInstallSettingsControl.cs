@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using AMTANGEE.Cloud.SoftwareService;
-using AMTANGEE.Cloud.SoftwareService.Models;
 using InstallWizard.Settings;
 
 namespace InstallWizard.Controls
