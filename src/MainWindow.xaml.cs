@@ -116,9 +116,9 @@ namespace InstallWizard
           // click cannot start DoYourThing again; every exit path below re-enables them.
           this.Dispatcher.Invoke(() => { this.DpButtons.IsEnabled = CurrentPage.PageControl.ThisControl.IsEnabled = false; return false; } );
           // CheckInput returning true means the input is valid; the double negation makes
-          // controlinput false in that case.
-          var controlinput = !CurrentPage.PageControl.CheckInput();
-          if (!controlinput)
+          // inputInvalid false in that case.
+          var inputInvalid = !CurrentPage.PageControl.CheckInput();
+          if (!inputInvalid)
           {
             bool nextPageValid;
             if (await CurrentPage.PageControl.DoYourThing())
@@ -197,11 +197,11 @@ namespace InstallWizard
 
         CurrentPage = nextPage;
 
-        if (CurrentPage.PageControl is IDelayedContinue delayedPage2)
-          delayedPage2.OnCanContinue += DelayedContinue_OnCanContinue;
+        if (CurrentPage.PageControl is IDelayedContinue nextDelayedPage)
+          nextDelayedPage.OnCanContinue += DelayedContinue_OnCanContinue;
 
-        if (CurrentPage.PageControl is IForceContinue forcePage2)
-          forcePage2.OnForceContinue += ForceContinue_OnForceContinue;
+        if (CurrentPage.PageControl is IForceContinue nextForcePage)
+          nextForcePage.OnForceContinue += ForceContinue_OnForceContinue;
 
 
         // Page kind is recognised by its German headline and title text, so renaming those strings

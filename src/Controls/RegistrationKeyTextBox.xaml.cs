@@ -55,13 +55,13 @@ namespace InstallWizard.Controls
             input = input.Replace("-", "");
 
             var list = new System.Collections.Generic.List<string>();
-            string tmp = input;
-            while (tmp.Length > 4)
+            string remaining = input;
+            while (remaining.Length > 4)
             {
-                list.Add(tmp.Substring(0, 4));
-                tmp = tmp.Substring(4);
+                list.Add(remaining.Substring(0, 4));
+                remaining = remaining.Substring(4);
             }
-            list.Add(tmp);
+            list.Add(remaining);
             return string.Join("-", list) + ((characterAddedToKey && input.Length < 16 && input.Length % 4 == 0) ? "-" : "");
         }
 

@@ -277,18 +277,18 @@ namespace InstallWizard.Controls
 				{
 					foreach (DataRow row in dataSources.Rows)
 					{
-						var temp = row[0].ToString();
+						var serverName = row[0].ToString();
 
 						try
 						{
 							// A default instance has an empty instance-name column, so only the
 							// server name is kept for it; a named one becomes "SERVER\INSTANCE".
 							if (row[1].ToString() != "")
-								temp += @"\" + row[1].ToString();
+								serverName += @"\" + row[1].ToString();
 						}
 						catch { }
 
-						_sqlInstances.Add(temp);
+						_sqlInstances.Add(serverName);
 					}
 				}
 				else

@@ -46,9 +46,9 @@ namespace InstallWizard.Controls
                 else if (ToolBox.OsVersion.Major < 10) sqls = sqls.Where(x => int.Parse(x.Version.Substring(0, 2)) <= 15).ToList();
                 // else: Windows 10 and later
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                Global.WriteErrorLog(x);
+                Global.WriteErrorLog(ex);
             }
 
             // filter Sql server not matching the system language
@@ -101,12 +101,12 @@ namespace InstallWizard.Controls
                 probs.Add(InstallWizard.Resources.SqlServer_PortLabel);
             else
             {
-                int p;
+                int port;
                 // The port must parse as an int and lie in 1..65535; an occupied port is asked
                 // about further down.
-                if (!int.TryParse(TbPort.Text, out p))
+                if (!int.TryParse(TbPort.Text, out port))
                     probs.Add(InstallWizard.Resources.SqlServer_PortLabel + ": " + InstallWizard.Resources.SqlServer_PortMustBeANumber);
-                else if (p > 65535 || p < 1)
+                else if (port > 65535 || port < 1)
                     probs.Add(InstallWizard.Resources.SqlServer_PortLabel + ": " + InstallWizard.Resources.SqlServer_PortMustBeBetween1And65535);
             }
 

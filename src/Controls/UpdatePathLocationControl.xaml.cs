@@ -92,8 +92,8 @@ namespace InstallWizard.Controls
                 var assemblyFile = Path.Combine(TbTargetPath.Text, Constants.Assembly, Constants.CaveAssembly);
                 if (File.Exists(assemblyFile))
                 {
-                    var ass = System.Diagnostics.FileVersionInfo.GetVersionInfo(assemblyFile);
-                    var current = ass.FileMajorPart.ToString() + "." + ass.FileMinorPart.ToString();
+                    var versionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(assemblyFile);
+                    var current = versionInfo.FileMajorPart.ToString() + "." + versionInfo.FileMinorPart.ToString();
                     var vergl = current.CompareVersions(Global.ChosenLicense.Version);
                     Global.WriteDebugLog($"current={current}");
                     Global.WriteDebugLog($"ChosenLicense.Version={Global.ChosenLicense.Version}");
@@ -183,11 +183,11 @@ namespace InstallWizard.Controls
 
         private void BtnUpdatePath_Click(object sender, RoutedEventArgs e)
         {
-            using (var selectFileDialog = new System.Windows.Forms.FolderBrowserDialog())
+            using (var selectFolderDialog = new System.Windows.Forms.FolderBrowserDialog())
             {
-                if (selectFileDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+                if (selectFolderDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
                     return;
-                TbTargetPath.Text = selectFileDialog.SelectedPath;
+                TbTargetPath.Text = selectFolderDialog.SelectedPath;
             }
         }
 

@@ -121,10 +121,10 @@ namespace InstallWizard.Controls
 
                     }
                     //add in Box
-                    var wcIiss = serviceEntries.FirstOrDefault(x => x.ServiceSoftwareInformation.IsWebclient);
+                    var webclient = serviceEntries.FirstOrDefault(x => x.ServiceSoftwareInformation.IsWebclient);
                     // The web client entry is added without setting IsChecked, unlike the other
                     // entries.
-                    if (wcIiss != null) SpItems.Children.Add(wcIiss);
+                    if (webclient != null) SpItems.Children.Add(webclient);
 
                 }
                 else

@@ -81,8 +81,8 @@ namespace InstallWizard.Controls
 					using (var serverManager = new Microsoft.Web.Administration.ServerManager())
 					{
 						// The pool name comparison is exact and case-sensitive.
-						var appPool = serverManager.ApplicationPools.Any(x => x.Name == TbAppPoolName.Text);
-						if (appPool)
+						var appPoolExists = serverManager.ApplicationPools.Any(x => x.Name == TbAppPoolName.Text);
+						if (appPoolExists)
 							fieldsInvalid.Add(Global.STR_APP_POOL_ALREADY_EXISTS);
 					}
 				}

@@ -27,26 +27,26 @@ namespace InstallWizard.Sections {
         /// end control, which is shown with the success colour.
         /// </summary>
         public EndSection(SetupControl setupControl, EndControl endControl = null, IPageSection nextSection = null, IPageSection previousSection = null) : this(nextSection, previousSection) {
-            PageTemplate ct = new PageTemplate(new ConfirmationControl(), this);
-            FirstPage = ct;
-            ContinuePage = ct;
-            PageTemplate sc = new PageTemplate(setupControl, this);
+            PageTemplate confirmationPage = new PageTemplate(new ConfirmationControl(), this);
+            FirstPage = confirmationPage;
+            ContinuePage = confirmationPage;
+            PageTemplate setupPage = new PageTemplate(setupControl, this);
             // ContinuePage is the same page as FirstPage, so this links the confirmation page to
             // the setup page.
-            ContinuePage.NextPage = sc;
+            ContinuePage.NextPage = setupPage;
             if (endControl == null) {
-                sc.NextPage = Global.PageEnd;
+                setupPage.NextPage = Global.PageEnd;
                 // The shared end page is moved into this section, so whichever section was built
                 // last owns it.
                 Global.PageEnd.PageSection = this;
                 LastPage = Global.PageEnd;
             } else {
-                PageTemplate lx = new PageTemplate(endControl, this) {
+                PageTemplate endPage = new PageTemplate(endControl, this) {
                     HeadlineForeground = Application.Current.Resources["ColAmtFgSuccess"] as SolidColorBrush
                 };
 
-                sc.NextPage = lx;
-                LastPage = lx;
+                setupPage.NextPage = endPage;
+                LastPage = endPage;
             }
             SectionName = "InsSection";
         }
