@@ -382,10 +382,10 @@ namespace InstallWizard.Controls
         /// Runs on the UI thread and connects synchronously, so the window does not respond until
         /// the query finishes or times out.
         /// </summary>
-        private void CbDataBase_OnContextMenuOpening(object sender, EventArgs e)
+        private void CbDataBase_DropDownOpened(object sender, EventArgs e)
         {
             _dropDownOpening = true;
-            this.ProgressRing2.Visibility = Visibility.Visible;
+            this.ProgressRingDataBase.Visibility = Visibility.Visible;
             this.Cursor = Cursors.Wait;
 
             try
@@ -442,7 +442,7 @@ namespace InstallWizard.Controls
 			}
 
             _dropDownOpening = false;
-            this.ProgressRing2.Visibility = Visibility.Collapsed;
+            this.ProgressRingDataBase.Visibility = Visibility.Collapsed;
             this.Cursor = Cursors.Arrow;
         }
 

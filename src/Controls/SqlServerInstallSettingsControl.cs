@@ -154,7 +154,7 @@ namespace InstallWizard.Controls
                     // Declining swaps the read-only port summary for the editable port box so the
                     // user can pick another port.
                     SpPort.Visibility = Visibility.Visible;
-                    TbPort2.Visibility = Visibility.Collapsed;
+                    TbPortSummary.Visibility = Visibility.Collapsed;
                     return false;
                 }
             }
@@ -258,7 +258,7 @@ namespace InstallWizard.Controls
         private void HlChangePort_Click(object sender, RoutedEventArgs e)
         {
             SpPort.Visibility = Visibility.Visible;
-            TbPort2.Visibility = Visibility.Collapsed;
+            TbPortSummary.Visibility = Visibility.Collapsed;
         }
 
         private void TbSaPassword_LostFocus(object sender, RoutedEventArgs e)
