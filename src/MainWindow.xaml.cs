@@ -6,7 +6,6 @@ namespace InstallWizard
   using System.ComponentModel;
   using System.IO;
   using System.Reflection;
-  using System.Windows.Controls;
   using System.Windows.Media.Imaging;
   using InstallWizard.Sections;
 
@@ -65,8 +64,7 @@ namespace InstallWizard
         if (Global.LicenseOnly)
         {
           var bmp = new BitmapImage(new Uri(@"pack://application:,,,/Resources/Zenrerex_LOGO_200_229.png", UriKind.RelativeOrAbsolute));
-          Image img = new Image() { Source = bmp };
-          ImgImage.Source = img.Source;
+          ImgImage.Source = bmp;
           return;
         }
 

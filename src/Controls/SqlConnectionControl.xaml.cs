@@ -436,7 +436,6 @@ namespace InstallWizard.Controls
 					catch (Exception ex)
 					{
 						MessageBox.Show(ex.Message);
-						connection.Close();
 					}
 				}
 			}
