@@ -4,8 +4,6 @@ using System.Data;
 using System.Data.Sql;
 using Microsoft.Data.SqlClient;
 using System.Linq;
-using System.Net.NetworkInformation;
-using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
