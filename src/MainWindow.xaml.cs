@@ -6,9 +6,7 @@ namespace InstallWizard
   using System.ComponentModel;
   using System.IO;
   using System.Reflection;
-  using System.Windows.Controls;
   using System.Windows.Media.Imaging;
-  using InstallWizard.Properties;
   using InstallWizard.Sections;
 
 
@@ -66,8 +64,7 @@ namespace InstallWizard
         if (Global.LicenseOnly)
         {
           var bmp = new BitmapImage(new Uri(@"pack://application:,,,/Resources/Zenrerex_LOGO_200_229.png", UriKind.RelativeOrAbsolute));
-          Image img = new Image() { Source = bmp };
-          ImgImage.Source = img.Source;
+          ImgImage.Source = bmp;
           return;
         }
 
@@ -117,9 +114,9 @@ namespace InstallWizard
           // click cannot start DoYourThing again; every exit path below re-enables them.
           this.Dispatcher.Invoke(() => { this.DpButtons.IsEnabled = CurrentPage.PageControl.ThisControl.IsEnabled = false; return false; } );
           // CheckInput returning true means the input is valid; the double negation makes
-          // controlinput false in that case.
-          var controlinput = !CurrentPage.PageControl.CheckInput();
-          if (!controlinput)
+          // inputInvalid false in that case.
+          var inputInvalid = !CurrentPage.PageControl.CheckInput();
+          if (!inputInvalid)
           {
             bool nextPageValid;
             if (await CurrentPage.PageControl.DoYourThing())
@@ -198,11 +195,11 @@ namespace InstallWizard
 
         CurrentPage = nextPage;
 
-        if (CurrentPage.PageControl is IDelayedContinue delayedPage2)
-          delayedPage2.OnCanContinue += DelayedContinue_OnCanContinue;
+        if (CurrentPage.PageControl is IDelayedContinue nextDelayedPage)
+          nextDelayedPage.OnCanContinue += DelayedContinue_OnCanContinue;
 
-        if (CurrentPage.PageControl is IForceContinue forcePage2)
-          forcePage2.OnForceContinue += ForceContinue_OnForceContinue;
+        if (CurrentPage.PageControl is IForceContinue nextForcePage)
+          nextForcePage.OnForceContinue += ForceContinue_OnForceContinue;
 
 
         // Page kind is recognised by its German headline and title text, so renaming those strings

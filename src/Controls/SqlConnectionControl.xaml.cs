@@ -4,15 +4,11 @@ using System.Data;
 using System.Data.Sql;
 using Microsoft.Data.SqlClient;
 using System.Linq;
-using System.Management;
-using System.Net.NetworkInformation;
-using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using InstallWizard.Settings;
-using Microsoft.Win32;
 
 namespace InstallWizard.Controls
 {
@@ -279,18 +275,18 @@ namespace InstallWizard.Controls
 				{
 					foreach (DataRow row in dataSources.Rows)
 					{
-						var temp = row[0].ToString();
+						var serverName = row[0].ToString();
 
 						try
 						{
 							// A default instance has an empty instance-name column, so only the
 							// server name is kept for it; a named one becomes "SERVER\INSTANCE".
 							if (row[1].ToString() != "")
-								temp += @"\" + row[1].ToString();
+								serverName += @"\" + row[1].ToString();
 						}
 						catch { }
 
-						_sqlInstances.Add(temp);
+						_sqlInstances.Add(serverName);
 					}
 				}
 				else
@@ -384,10 +380,10 @@ namespace InstallWizard.Controls
         /// Runs on the UI thread and connects synchronously, so the window does not respond until
         /// the query finishes or times out.
         /// </summary>
-        private void CbDataBase_OnContextMenuOpening(object sender, EventArgs e)
+        private void CbDataBase_DropDownOpened(object sender, EventArgs e)
         {
             _dropDownOpening = true;
-            this.ProgressRing2.Visibility = Visibility.Visible;
+            this.ProgressRingDataBase.Visibility = Visibility.Visible;
             this.Cursor = Cursors.Wait;
 
             try
@@ -438,13 +434,12 @@ namespace InstallWizard.Controls
 					catch (Exception ex)
 					{
 						MessageBox.Show(ex.Message);
-						connection.Close();
 					}
 				}
 			}
 
             _dropDownOpening = false;
-            this.ProgressRing2.Visibility = Visibility.Collapsed;
+            this.ProgressRingDataBase.Visibility = Visibility.Collapsed;
             this.Cursor = Cursors.Arrow;
         }
 

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using AMTANGEE.Cloud.SoftwareService;
-using AMTANGEE.Cloud.SoftwareService.Models;
 using InstallWizard.Settings;
 
 namespace InstallWizard.Controls
@@ -47,9 +46,9 @@ namespace InstallWizard.Controls
                 else if (ToolBox.OsVersion.Major < 10) sqls = sqls.Where(x => int.Parse(x.Version.Substring(0, 2)) <= 15).ToList();
                 // else: Windows 10 and later
             }
-            catch (Exception x)
+            catch (Exception ex)
             {
-                Global.WriteErrorLog(x);
+                Global.WriteErrorLog(ex);
             }
 
             // filter Sql server not matching the system language
@@ -102,12 +101,12 @@ namespace InstallWizard.Controls
                 probs.Add(InstallWizard.Resources.SqlServer_PortLabel);
             else
             {
-                int p;
+                int port;
                 // The port must parse as an int and lie in 1..65535; an occupied port is asked
                 // about further down.
-                if (!int.TryParse(TbPort.Text, out p))
+                if (!int.TryParse(TbPort.Text, out port))
                     probs.Add(InstallWizard.Resources.SqlServer_PortLabel + ": " + InstallWizard.Resources.SqlServer_PortMustBeANumber);
-                else if (p > 65535 || p < 1)
+                else if (port > 65535 || port < 1)
                     probs.Add(InstallWizard.Resources.SqlServer_PortLabel + ": " + InstallWizard.Resources.SqlServer_PortMustBeBetween1And65535);
             }
 
@@ -155,7 +154,7 @@ namespace InstallWizard.Controls
                     // Declining swaps the read-only port summary for the editable port box so the
                     // user can pick another port.
                     SpPort.Visibility = Visibility.Visible;
-                    TbPort2.Visibility = Visibility.Collapsed;
+                    TbPortSummary.Visibility = Visibility.Collapsed;
                     return false;
                 }
             }
@@ -259,7 +258,7 @@ namespace InstallWizard.Controls
         private void HlChangePort_Click(object sender, RoutedEventArgs e)
         {
             SpPort.Visibility = Visibility.Visible;
-            TbPort2.Visibility = Visibility.Collapsed;
+            TbPortSummary.Visibility = Visibility.Collapsed;
         }
 
         private void TbSaPassword_LostFocus(object sender, RoutedEventArgs e)

@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Threading;
 using InstallWizard.Settings;
 
 namespace InstallWizard.Controls
@@ -82,8 +81,8 @@ namespace InstallWizard.Controls
 					using (var serverManager = new Microsoft.Web.Administration.ServerManager())
 					{
 						// The pool name comparison is exact and case-sensitive.
-						var appPool = serverManager.ApplicationPools.Any(x => x.Name == TbAppPoolName.Text);
-						if (appPool)
+						var appPoolExists = serverManager.ApplicationPools.Any(x => x.Name == TbAppPoolName.Text);
+						if (appPoolExists)
 							fieldsInvalid.Add(Global.STR_APP_POOL_ALREADY_EXISTS);
 					}
 				}
