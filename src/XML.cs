@@ -22,7 +22,6 @@ public static class XML
             // by XmlDocument rather than the raw serializer stream.
             xmlDocument.Load(stream);
             xmlDocument.Save(fileName);
-            stream.Close();
         }
     }
 
@@ -62,9 +61,7 @@ public static class XML
             using (XmlReader reader = new XmlTextReader(read) { XmlResolver = null })
             {
                 objectOut = (T)serializer.Deserialize(reader);
-                reader.Close();
             }
-            read.Close();
         }
         return objectOut;
     }
