@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using AMTANGEE.Cloud.SoftwareService;
 using Models = AMTANGEE.Cloud.SoftwareService.Models;
 
 namespace InstallWizard

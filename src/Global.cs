@@ -1,4 +1,3 @@
-using AMTANGEE.Cloud.BaseApiClient;
 using AMTANGEE.Cloud.SoftwareService;
 using System;
 using System.Collections.Generic;
@@ -10,7 +9,6 @@ using System.Reflection;
 using InstallWizard.HardcodedData;
 using InstallWizard.Settings;
 using System.Security.Cryptography.X509Certificates;
-using AMTANGEE.Cloud.IdentityModel;
 
 namespace InstallWizard
 {

@@ -11,10 +11,8 @@ using System.Diagnostics;
 using System.DirectoryServices;
 using System.DirectoryServices.AccountManagement;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Management;
-using System.Management.Automation.Runspaces;
 using System.Management.Automation;
 using System.Management.Instrumentation;
 using System.Net;
@@ -26,9 +24,7 @@ using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Media;
-using static IWshRuntimeLibrary.IWshShortcut;
 using static System.Environment;
-using Microsoft.SqlServer.Management.Sdk.Sfc;
 
 namespace InstallWizard
 {

@@ -1,10 +1,7 @@
 using System;
 using System.Net;
 using System.Threading.Tasks;
-using System.IO.Compression;
 using System.ComponentModel;
-
-using AMTANGEE.Cloud.SoftwareService.Models;
 
 using InstallWizard.Settings;
 

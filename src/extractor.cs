@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.IO;
 using System.IO.Compression;
-using AMTANGEE.Cloud.SoftwareService.Models;
 using InstallWizard.Settings;
 
 

@@ -2,7 +2,6 @@
 // SqlServerTask.SetTcpPort calls (the served PowerShellStandard.Library lacks
 // PowerShellProcessInstance and the two-argument CreateOutOfProcessRunspace). It runs no script:
 // Invoke throws PlatformNotSupportedException.
-using System;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
