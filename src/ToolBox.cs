@@ -177,8 +177,7 @@ namespace InstallWizard
 		public static DirectoryInfo CreateDirectory(string path)
 		{
 			path = Path.GetDirectoryName(path);
-			var ret = Directory.CreateDirectory(path);
-			return ret;
+			return Directory.CreateDirectory(path);
 		}
 
 		public static void CreateShortcut(string target, string linkName, string description = null)
@@ -457,7 +456,6 @@ namespace InstallWizard
 			List<string> sharedFolders = new List<string>();
 
 			ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_Share");
-			ManagementClass process = new ManagementClass("Win32_Share");
 
 			foreach (ManagementObject mo in searcher.Get())
 			{
