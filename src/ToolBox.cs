@@ -189,9 +189,9 @@ namespace InstallWizard
 			var shell = (IWshRuntimeLibrary.WshShell)Activator
 				.CreateInstance(Marshal.GetTypeFromCLSID(
 					new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
-			var convertLinkName = (string)shell.SpecialFolders.Item(ref WshDesktop) + "\\" + linkName;
+			var linkPath = (string)shell.SpecialFolders.Item(ref WshDesktop) + "\\" + linkName;
 			IWshRuntimeLibrary.IWshShortcut shortcut =
-				(IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(convertLinkName);
+				(IWshRuntimeLibrary.IWshShortcut)shell.CreateShortcut(linkPath);
 			if (!string.IsNullOrWhiteSpace(description))
 				shortcut.Description = description;
 			shortcut.TargetPath = target;
@@ -676,8 +676,8 @@ namespace InstallWizard
 			}
 			try
 			{
-				var key2 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-				var key = key2.OpenSubKey("SOFTWARE\\Microsoft\\Microsoft SQL Server");
+				var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+				var key = baseKey.OpenSubKey("SOFTWARE\\Microsoft\\Microsoft SQL Server");
 				if (key != null)
 					if (key.GetValue("InstalledInstances") is string[] instances)
 						instanceNames.AddRange(instances);
@@ -688,8 +688,8 @@ namespace InstallWizard
 			}
 			try
 			{
-				var key2 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-				var key = key2.OpenSubKey("SOFTWARE\\Microsoft\\Microsoft SQL Server");
+				var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+				var key = baseKey.OpenSubKey("SOFTWARE\\Microsoft\\Microsoft SQL Server");
 				if (key != null)
 					if (key.GetValue("InstalledInstances") is string[] instances)
 						instanceNames.AddRange(instances);
@@ -766,24 +766,24 @@ namespace InstallWizard
 			{
 				if (subKey == null) continue;
 
-				var loc = (string)subKey.GetValue("InstallLocation", "");
-				if (!string.IsNullOrWhiteSpace(loc))
-					if (!ret.Contains(loc) && File.Exists(Path.Combine(loc, "ZENREREX.Cloud.Sdk.dll"))) ret.Add(loc);
+				var installLocation = (string)subKey.GetValue("InstallLocation", "");
+				if (!string.IsNullOrWhiteSpace(installLocation))
+					if (!ret.Contains(installLocation) && File.Exists(Path.Combine(installLocation, "ZENREREX.Cloud.Sdk.dll"))) ret.Add(installLocation);
 
-				var loc2 = (string)subKey.GetValue("SuggestedLocation", "");
-				if (!string.IsNullOrWhiteSpace(loc2))
+				var suggestedLocation = (string)subKey.GetValue("SuggestedLocation", "");
+				if (!string.IsNullOrWhiteSpace(suggestedLocation))
 				{
 					// The suggested location is concatenated without a separator, so the stored
 					// value has to end with a path separator for the result to be a real
 					// subdirectory.
-					loc2 += "TorleNo";
-					if (!ret.Contains(loc2) && File.Exists(Path.Combine(loc2, "ZENREREX.Cloud.Sdk.dll"))) ret.Add(loc2);
+					suggestedLocation += "TorleNo";
+					if (!ret.Contains(suggestedLocation) && File.Exists(Path.Combine(suggestedLocation, "ZENREREX.Cloud.Sdk.dll"))) ret.Add(suggestedLocation);
 				}
 			}
-			var usual = @"C:/Program Files/TorleNo";
-			if (File.Exists(Path.Combine(usual, "ZENREREX.Cloud.Sdk.dll")) && !ret.Contains(usual)) ret.Add(usual);
-			var usual2 = @"C:/Program Files (x86)/TorleNo";
-			if (File.Exists(Path.Combine(usual2, "ZENREREX.Cloud.Sdk.dll")) && !ret.Contains(usual2)) ret.Add(usual2);
+			var programFilesLocation = @"C:/Program Files/TorleNo";
+			if (File.Exists(Path.Combine(programFilesLocation, "ZENREREX.Cloud.Sdk.dll")) && !ret.Contains(programFilesLocation)) ret.Add(programFilesLocation);
+			var programFilesX86Location = @"C:/Program Files (x86)/TorleNo";
+			if (File.Exists(Path.Combine(programFilesX86Location, "ZENREREX.Cloud.Sdk.dll")) && !ret.Contains(programFilesX86Location)) ret.Add(programFilesX86Location);
 
 			return ret;
 		}
@@ -840,10 +840,10 @@ namespace InstallWizard
 				}
 				else if (vendors.Contains("Zenrerex GmbH"))
 				{
-					var sub2 = sub.OpenSubKey("Zenrerex GmbH");
-					foreach (var subluckcompany in sub2.GetSubKeyNames())
-						if (CheckDbEntryForZenrerexConnection(sub2.OpenSubKey(subluckcompany)))
-							cur = new ZenrerexDbConnectionEntry(sub2.OpenSubKey(subluckcompany));
+					var companyKey = sub.OpenSubKey("Zenrerex GmbH");
+					foreach (var subluckcompany in companyKey.GetSubKeyNames())
+						if (CheckDbEntryForZenrerexConnection(companyKey.OpenSubKey(subluckcompany)))
+							cur = new ZenrerexDbConnectionEntry(companyKey.OpenSubKey(subluckcompany));
 				}
 				// Entries count as equal when all five connection fields match. The first
 				// occurrence is kept.
@@ -952,13 +952,13 @@ namespace InstallWizard
 			displayName = displayName.Replace("ZenreRex Services", "").Replace("ZenreRex Service", "");
 			try
 			{
-				var sub1 = Registry.LocalMachine.OpenSubKey(@"SYSTEM\ControlSet001\Services\");
-				var path = sub1.GetSubKeyNames().FirstOrDefault(x => x.Contains(displayName));
+				var servicesKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\ControlSet001\Services\");
+				var path = servicesKey.GetSubKeyNames().FirstOrDefault(x => x.Contains(displayName));
 				if (path == null) return "";
 				// Returns the folder of the matching service's ImagePath, taken without quotes and
 				// arguments when quoted, with the "\??\" prefix turned into a backslash. Any error
 				// gives null, and no match gives an empty string.
-				path = (string)sub1.OpenSubKey(path).GetValue("ImagePath", "");
+				path = (string)servicesKey.OpenSubKey(path).GetValue("ImagePath", "");
 				if (path.StartsWith("\"")) path = path.Split('"')[1];
 				return Path.GetDirectoryName(path.Replace(@"\??\", "\\"));
 			}
