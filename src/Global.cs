@@ -447,15 +447,15 @@ namespace InstallWizard
                 // the original order.
                 while (LogQueue.Count > 0)
                 {
-                    Tuple<string, string> temp = LogQueue.Peek();
-                    _mainLog.Write(temp.Item1, temp.Item2);
+                    Tuple<string, string> entry = LogQueue.Peek();
+                    _mainLog.Write(entry.Item1, entry.Item2);
                     LogQueue.Dequeue();
                 }
                 _mainLog.Write(text, prefix);
                 while (LogQueue.Count > 0)
                 {
-                    Tuple<string, string> temp = LogQueue.Peek();
-                    _mainLog.Write(temp.Item1, temp.Item2);
+                    Tuple<string, string> entry = LogQueue.Peek();
+                    _mainLog.Write(entry.Item1, entry.Item2);
                     LogQueue.Dequeue();
                 }
             }

@@ -43,8 +43,8 @@ public class Logging
             var fileNparts = FileName.Split('.');
             // Drops the last dot and extension and inserts "?" as the date placeholder, e.g.
             // "Websetup" becomes "Websetup.log", then "Websetup?.log".
-            var r = FileName.Take(FileName.Length - 1 - fileNparts.Last().Length);
-            FileName = string.Concat(r) + "?." + fileNparts.Last();
+            var baseName = FileName.Take(FileName.Length - 1 - fileNparts.Last().Length);
+            FileName = string.Concat(baseName) + "?." + fileNparts.Last();
         }
     }
 
@@ -68,18 +68,18 @@ public class Logging
         
         // The "?" is replaced with the current date on every call, so with "yyyyMMdd" each day
         // gets its own file, e.g. "Websetup20240131.log".
-        var p = System.IO.Path.Combine(Path, FileName.Replace("?", DateTimeString));
+        var filePath = System.IO.Path.Combine(Path, FileName.Replace("?", DateTimeString));
 
         if (string.IsNullOrWhiteSpace(prefix))
             text = string.Join(" ", LogDateTimeString, text);
         else
             text = string.Join(" ", LogDateTimeString, prefix, text);
 
-        if (File.Exists(p))
+        if (File.Exists(filePath))
         {
             // Appends with the system ANSI code page, so every line in one file shares one
             // encoding.
-            using (var sw = new StreamWriter(p, true, Encoding.Default))
+            using (var sw = new StreamWriter(filePath, true, Encoding.Default))
             {
                 sw.WriteLine(text);
             }
@@ -89,7 +89,7 @@ public class Logging
             // The directory may not exist yet on the first write of a day; CreateDirectory does
             // nothing when it already exists.
             Directory.CreateDirectory(Path);
-            using (var sw = new StreamWriter(p, false, Encoding.Default))
+            using (var sw = new StreamWriter(filePath, false, Encoding.Default))
             {
                 sw.WriteLine(text);
             }

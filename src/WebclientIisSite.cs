@@ -34,7 +34,7 @@ namespace InstallWizard
         /// </summary>
         public static List<WebclientIisSite> SelectInstalledWebclients()
         {
-            var r = new List<WebclientIisSite>();
+            var webclients = new List<WebclientIisSite>();
             try
             {
                 using (var sm = new ServerManager())
@@ -55,7 +55,7 @@ namespace InstallWizard
                         var appPool = sm.ApplicationPools
                             .FirstOrDefault(x => x.Name == appPools.FirstOrDefault());
 
-                        r.Add(new WebclientIisSite()
+                        webclients.Add(new WebclientIisSite()
                         {
                             Site = site,
                             AppPool = appPool,
@@ -78,14 +78,14 @@ namespace InstallWizard
                 Global.WriteErrorLog(ex);
             }
 
-            if (r.Count > 0 && !loggedOnce)
+            if (webclients.Count > 0 && !loggedOnce)
             {
                 loggedOnce = true;
                 Global.WriteDebugLog("Installed Webclients: " + string.Join(";",
-                    r.Select(x => x.Site.Name)));
+                    webclients.Select(x => x.Site.Name)));
             }
 
-            return r;
+            return webclients;
         }
 
         public override string ToString()

@@ -18,10 +18,10 @@ namespace InstallWizard
             try
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(EndpointDefinitions));
-                TextWriter stringWriter = new StreamWriter(path);
+                TextWriter writer = new StreamWriter(path);
 
-                serializer.Serialize(stringWriter, this);
-                stringWriter.Close();
+                serializer.Serialize(writer, this);
+                writer.Close();
 
                 return true;
             }
