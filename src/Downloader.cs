@@ -3,8 +3,6 @@ using System.Net;
 using System.Threading.Tasks;
 using System.ComponentModel;
 
-using InstallWizard.Settings;
-
 namespace InstallWizard
 {
     /// <summary>

@@ -13,8 +13,6 @@ using System.DirectoryServices.AccountManagement;
 using System.IO;
 using System.Linq;
 using System.Management;
-using System.Management.Automation;
-using System.Management.Instrumentation;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Reflection;
