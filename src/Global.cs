@@ -1,4 +1,3 @@
-using AMTANGEE.Cloud.BaseApiClient;
 using AMTANGEE.Cloud.SoftwareService;
 using System;
 using System.Collections.Generic;
@@ -10,7 +9,6 @@ using System.Reflection;
 using InstallWizard.HardcodedData;
 using InstallWizard.Settings;
 using System.Security.Cryptography.X509Certificates;
-using AMTANGEE.Cloud.IdentityModel;
 
 namespace InstallWizard
 {
@@ -449,15 +447,15 @@ namespace InstallWizard
                 // the original order.
                 while (LogQueue.Count > 0)
                 {
-                    Tuple<string, string> temp = LogQueue.Peek();
-                    _mainLog.Write(temp.Item1, temp.Item2);
+                    Tuple<string, string> entry = LogQueue.Peek();
+                    _mainLog.Write(entry.Item1, entry.Item2);
                     LogQueue.Dequeue();
                 }
                 _mainLog.Write(text, prefix);
                 while (LogQueue.Count > 0)
                 {
-                    Tuple<string, string> temp = LogQueue.Peek();
-                    _mainLog.Write(temp.Item1, temp.Item2);
+                    Tuple<string, string> entry = LogQueue.Peek();
+                    _mainLog.Write(entry.Item1, entry.Item2);
                     LogQueue.Dequeue();
                 }
             }
