@@ -3,7 +3,6 @@ using InstallWizard.Settings;
 using Microsoft.SqlServer.Management.Smo;
 using System;
 using System.Linq;
-using System.ServiceProcess;
 using System.Threading.Tasks;
 
 namespace InstallWizard.Tasks

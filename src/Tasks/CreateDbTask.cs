@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
-using System.Management.Automation;
 using System.Reflection;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using AMTANGEE.Cloud.BaseApiClient;
 using AMTANGEE.SDK;
 using Microsoft.Win32;
 

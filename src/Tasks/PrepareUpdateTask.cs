@@ -1,9 +1,7 @@
 #region usings
 
-using AMTANGEE.SDK;
 using InstallWizard.EventHandler;
 using InstallWizard.Settings;
-using Microsoft.Web.Administration;
 using System;
 using System.Collections.Generic;
 using Microsoft.Data.SqlClient;
@@ -11,7 +9,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.ServiceProcess;
-using System.Threading;
 using System.Threading.Tasks;
 
 #endregion usings

@@ -1,8 +1,4 @@
-using System.Windows;
-
 using AMTANGEE.SDK;
-
-using System.Windows.Controls;
 
 namespace InstallWizard.Tasks
 {

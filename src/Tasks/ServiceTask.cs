@@ -11,7 +11,6 @@ using Microsoft.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.Versioning;
 using System.Security.AccessControl;
 using System.Text;
 using System.Text.RegularExpressions;

@@ -1,11 +1,8 @@
 using System;
 using System.IO;
-using System.Collections.Generic;
 using System.Linq;
-using System.Data;
 using System.Text;
 using System.Threading.Tasks;
-using System.Windows;
 using Microsoft.Data.SqlClient;
 using System.Diagnostics;
 using System.ComponentModel;
