@@ -87,221 +87,214 @@ namespace InstallWizard.Tasks
 
         public int DoCreate()
 		{
+			MainTaskRunning = true;
+			Global.WriteDebugLog("Creating database ...");
+
+			OnSetupProgressBar?.Invoke(this, "Text..", _progressMasimum, 0);
+
+			string updatePath = string.IsNullOrWhiteSpace(InstallWizard.Settings.UpdatePathSettings.UpdatePathLocation) ? @"Updates\" : InstallWizard.Settings.UpdatePathSettings.UpdatePathLocation;
+			// Fixed 5 second pause before the connection and the database are touched.
+			Thread.Sleep(5000);
+
+			// Any open connection is closed before the database is created. It is reopened
+			// after creation.
+			if (Global.SqlConnection != null && Global.SqlConnection.State == ConnectionState.Open)
+			{
+				try
+				{
+					Global.WriteDebugLog("Closing open sql connection.");
+					Global.SqlConnection.Close();
+				}
+				catch (Exception e)
+				{
+					Global.WriteDebugLog("Error while closing open sql connection:");
+					Global.WriteDebugLog(e);
+				}
+			}
+
+
+            AMTANGEE.SDK.Global.LogDirectory = Global.TempPath;
+            AMTANGEE.SDK.Global.LogLevel = AMTANGEE.SDK.Global.LogLevels.Debug;
+
+            // For a server installed by the wizard, the data source is the named instance on
+            // the local machine.
+            string server = InstallWizard.Settings.SqlServerInstallSettings.InstallSqlServer ?
+				@".\" + InstallWizard.Settings.SqlServerInstallSettings.InstanceName :
+				InstallWizard.Settings.SqlConnectionSettings.DataSource;
+
+			string database = InstallWizard.Settings.CreateDbSettings.DesiredDatabaseName;
+
+			// Windows authentication is only used for an existing server. A server installed
+			// by this wizard is always reached through sa and its SQL password.
+			bool winAuth = !InstallWizard.Settings.SqlServerInstallSettings.InstallSqlServer && InstallWizard.Settings.SqlConnectionSettings.IntegratedSecurity;
+
+			string username = "";
+            string password = "";
+
+			if (!winAuth)
+			{
+				username = InstallWizard.Settings.SqlServerInstallSettings.InstallSqlServer ?
+					"sa" :
+					InstallWizard.Settings.SqlConnectionSettings.UserName;
+					
+				password = InstallWizard.Settings.SqlServerInstallSettings.InstallSqlServer ?
+					InstallWizard.Settings.SqlServerInstallSettings.SaPassword :
+					InstallWizard.Settings.SqlConnectionSettings.Password;
+			}
+
+				
+
+			Global.WriteDebugLog("Creating Database AMTANGEE? ...");
 			try
 			{
-				MainTaskRunning = true;
-				Global.WriteDebugLog("Creating database ...");
+				OnSetupProgressBar.Invoke(this, "Text...", 54, 0);
+				// The SDK reports create progress through these handlers, which forward it to
+				// the progress bar.
+				_progressThing = new ProgressThing(ProgressThing_OnPositionChanged, ProgressThing_OnMaximumChanged, null, null, null);
 
-				OnSetupProgressBar?.Invoke(this, "Text..", _progressMasimum, 0);
+                if (winAuth)
+					AMTANGEE.DB.Create(server, database, _progressThing);
+				else
+					AMTANGEE.DB.Create(server, database, username, password, _progressThing);
+						
+			}
+			catch (Exception ex)
+			{
+				Global.WriteDebugLog("Something did not work?");
+				Global.WriteErrorLog(ex);
+				MainTaskRunning = false;
+				// A failed create ends the task with -1, and nothing after this point runs.
+				MainTaskFinished?.Invoke(this, false, null, null);
+				return -1;
+			}
+			Global.WriteDebugLog("But we made it.");
 
-				string updatePath = string.IsNullOrWhiteSpace(InstallWizard.Settings.UpdatePathSettings.UpdatePathLocation) ? @"Updates\" : InstallWizard.Settings.UpdatePathSettings.UpdatePathLocation;
-				// Fixed 5 second pause before the connection and the database are touched.
-				Thread.Sleep(5000);
+			// A maximum of 0 tells the bar the create phase is over.
+			OnSetupProgressBar?.Invoke(this, "Text", 0, 0);
 
-				// Any open connection is closed before the database is created. It is reopened
-				// after creation.
-				if (Global.SqlConnection != null && Global.SqlConnection.State == ConnectionState.Open)
+
+			if (Global.SqlConnection != null && Global.SqlConnection.State != ConnectionState.Open)
+			{
+				// Allows six open attempts with a 5 second pause between failures, so up to
+				// about 25 seconds of waiting. This block only runs when a connection object
+				// exists and is not already open.
+				int counter = 6;
+				while (counter > 0)
 				{
 					try
 					{
-						Global.WriteDebugLog("Closing open sql connection.");
-						Global.SqlConnection.Close();
+						Global.SqlConnection.Open();
+						counter = 0;
 					}
-					catch (Exception e)
+					catch (Exception ex)
 					{
-						Global.WriteDebugLog("Error while closing open sql connection:");
-						Global.WriteDebugLog(e);
-					}
-				}
+						Global.WriteErrorLog(ex);
 
-
-                AMTANGEE.SDK.Global.LogDirectory = Global.TempPath;
-                AMTANGEE.SDK.Global.LogLevel = AMTANGEE.SDK.Global.LogLevels.Debug;
-
-                // For a server installed by the wizard, the data source is the named instance on
-                // the local machine.
-                string server = InstallWizard.Settings.SqlServerInstallSettings.InstallSqlServer ?
-					@".\" + InstallWizard.Settings.SqlServerInstallSettings.InstanceName :
-					InstallWizard.Settings.SqlConnectionSettings.DataSource;
-
-				string database = InstallWizard.Settings.CreateDbSettings.DesiredDatabaseName;
-
-				// Windows authentication is only used for an existing server. A server installed
-				// by this wizard is always reached through sa and its SQL password.
-				bool winAuth = !InstallWizard.Settings.SqlServerInstallSettings.InstallSqlServer && InstallWizard.Settings.SqlConnectionSettings.IntegratedSecurity;
-
-				string username = "";
-                string password = "";
-
-				if (!winAuth)
-				{
-					username = InstallWizard.Settings.SqlServerInstallSettings.InstallSqlServer ?
-						"sa" :
-						InstallWizard.Settings.SqlConnectionSettings.UserName;
-					
-					password = InstallWizard.Settings.SqlServerInstallSettings.InstallSqlServer ?
-						InstallWizard.Settings.SqlServerInstallSettings.SaPassword :
-						InstallWizard.Settings.SqlConnectionSettings.Password;
-				}
-
-				
-
-				Global.WriteDebugLog("Creating Database AMTANGEE? ...");
-				try
-				{
-					OnSetupProgressBar.Invoke(this, "Text...", 54, 0);
-					// The SDK reports create progress through these handlers, which forward it to
-					// the progress bar.
-					_progressThing = new ProgressThing(ProgressThing_OnPositionChanged, ProgressThing_OnMaximumChanged, null, null, null);
-
-                    if (winAuth)
-						AMTANGEE.DB.Create(server, database, _progressThing);
-					else
-						AMTANGEE.DB.Create(server, database, username, password, _progressThing);
-						
-				}
-				catch (Exception ex)
-				{
-					Global.WriteDebugLog("Something did not work?");
-					Global.WriteErrorLog(ex);
-					MainTaskRunning = false;
-					// A failed create ends the task with -1, and nothing after this point runs.
-					MainTaskFinished?.Invoke(this, false, null, null);
-					return -1;
-				}
-				Global.WriteDebugLog("But we made it.");
-
-				// A maximum of 0 tells the bar the create phase is over.
-				OnSetupProgressBar?.Invoke(this, "Text", 0, 0);
-
-
-				if (Global.SqlConnection != null && Global.SqlConnection.State != ConnectionState.Open)
-				{
-					// Allows six open attempts with a 5 second pause between failures, so up to
-					// about 25 seconds of waiting. This block only runs when a connection object
-					// exists and is not already open.
-					int counter = 6;
-					while (counter > 0)
-					{
-						try
+						//Try a couple of times to give sql time to setup all db files, DDL locks etc.
+						counter--;
+						if (counter > 0)
+							Global.WriteErrorLog("Failed, retrying ...");
+						else if (counter == 0)
 						{
-							Global.SqlConnection.Open();
-							counter = 0;
-						}
-						catch (Exception ex)
-						{
+							Global.WriteErrorLog("Failed last try.");
 							Global.WriteErrorLog(ex);
-
-							//Try a couple of times to give sql time to setup all db files, DDL locks etc.
-							counter--;
-							if (counter > 0)
-								Global.WriteErrorLog("Failed, retrying ...");
-							else if (counter == 0)
-							{
-								Global.WriteErrorLog("Failed last try.");
-								Global.WriteErrorLog(ex);
-                                ToolBox.ShowErrorMessageBox("Could not open the sql connection!", "This shouldn't happen right after the creation of the database.");
-								MainTaskRunning = false;
-								MainTaskFinished.Invoke(this, false, null, null);
-								return -1;
-							}
-							Thread.Sleep(5000);
+                            ToolBox.ShowErrorMessageBox("Could not open the sql connection!", "This shouldn't happen right after the creation of the database.");
+							MainTaskRunning = false;
+							MainTaskFinished.Invoke(this, false, null, null);
+							return -1;
 						}
+						Thread.Sleep(5000);
 					}
 				}
-
-
-				if (InstallWizard.Settings.CreateDbSettings.CreateUserForDatabase)
-				{
-					ToolBox.CreateDatabaseUserSqlAuth(InstallWizard.Settings.CreateDbSettings.DbUserUsername, InstallWizard.Settings.CreateDbSettings.DbUserPassword, InstallWizard.Settings.CreateDbSettings.DesiredDatabaseName, false, false);
-				}
-
-				// Registry and ini settings are written before the database is opened. Both
-				// methods only log their errors, so neither can fail the task.
-				SetRegistryKey();
-				SetDefaultIni(server, database, winAuth, username, password, updatePath);
-
-
-				
-
-				Global.WriteDebugLog("Opening Database AMTANGEE? ...");
-
-				try
-				{
-					if (winAuth)
-						AMTANGEE.DB.Open(server, database);
-					else
-						AMTANGEE.DB.Open(server, database, username, password);
-
-				}
-				catch (Exception ex)
-				{
-					Global.WriteDebugLog("Something did not work?");
-					Global.WriteErrorLog(ex);
-					MainTaskRunning = false;
-					MainTaskFinished?.Invoke(this, false, null, null);
-					return -1;
-				}
-				Global.WriteDebugLog("But we made it.");
-
-				// - - - license - - -
-                bool wasErr = false;
-				try
-				{
-					// A failure while linking the license to the location is logged here and the
-					// install still continues.
-					if (License.Import(Global.ChosenLicenseFile))
-					{
-						try
-						{
-							Global.WriteDebugLog("Connecting license GUID " + AMTANGEE.SDK.Global.OwnLocation.LicenseGuid.ToString() + " with location " + AMTANGEE.SDK.Global.OwnLocation.Guid.ToString() + ".");
-							// Links the imported license GUID to this installation's own location
-							// GUID.
-							var resp2 = Global.LicenseServiceClient.SetLicenseLocation(AMTANGEE.SDK.Global.OwnLocation.LicenseGuid, AMTANGEE.SDK.Global.OwnLocation.Guid, null);
-							if (resp2.Success)
-							{
-								Global.WriteDebugLog("Success.");
-							}
-						}
-						catch (Exception ex)
-						{
-							Global.WriteDebugLog("Exception while importing license file.");
-							Global.WriteErrorLog(ex);
-						}
-					}
-					else
-					{
-						Global.WriteDebugLog("License file is null or empty.");
-					}
-                    wasErr = true;
-				}
-				catch (Exception ex)
-				{
-                    if (wasErr)
-                    {
-                        Global.WriteDebugLog("Importing the license file not sucessfull but we continue.");
-                        MainTaskComplete = true;
-                        MainTaskRunning = false;
-                        MainTaskFinished.Invoke(this, true, null, null);
-                        return 0;
-                    }
-                    Global.WriteDebugLog("There has been an exception while importing the license file.");
-					Global.WriteErrorLog(ex);
-					MainTaskRunning = false;
-					MainTaskFinished?.Invoke(this, false, null, null);
-					return -1;
-				}
-
-
-				MainTaskComplete = true;
-				MainTaskRunning = false;
-				MainTaskFinished.Invoke(this, true, null, null);
-				return 0;
 			}
-			catch (Exception)
+
+
+			if (InstallWizard.Settings.CreateDbSettings.CreateUserForDatabase)
 			{
-				throw;
+				ToolBox.CreateDatabaseUserSqlAuth(InstallWizard.Settings.CreateDbSettings.DbUserUsername, InstallWizard.Settings.CreateDbSettings.DbUserPassword, InstallWizard.Settings.CreateDbSettings.DesiredDatabaseName, false, false);
 			}
+
+			// Registry and ini settings are written before the database is opened. Both
+			// methods only log their errors, so neither can fail the task.
+			SetRegistryKey();
+			SetDefaultIni(server, database, winAuth, username, password, updatePath);
+
+
+				
+
+			Global.WriteDebugLog("Opening Database AMTANGEE? ...");
+
+			try
+			{
+				if (winAuth)
+					AMTANGEE.DB.Open(server, database);
+				else
+					AMTANGEE.DB.Open(server, database, username, password);
+
+			}
+			catch (Exception ex)
+			{
+				Global.WriteDebugLog("Something did not work?");
+				Global.WriteErrorLog(ex);
+				MainTaskRunning = false;
+				MainTaskFinished?.Invoke(this, false, null, null);
+				return -1;
+			}
+			Global.WriteDebugLog("But we made it.");
+
+			// - - - license - - -
+            bool wasErr = false;
+			try
+			{
+				// A failure while linking the license to the location is logged here and the
+				// install still continues.
+				if (License.Import(Global.ChosenLicenseFile))
+				{
+					try
+					{
+						Global.WriteDebugLog("Connecting license GUID " + AMTANGEE.SDK.Global.OwnLocation.LicenseGuid.ToString() + " with location " + AMTANGEE.SDK.Global.OwnLocation.Guid.ToString() + ".");
+						// Links the imported license GUID to this installation's own location
+						// GUID.
+						var resp2 = Global.LicenseServiceClient.SetLicenseLocation(AMTANGEE.SDK.Global.OwnLocation.LicenseGuid, AMTANGEE.SDK.Global.OwnLocation.Guid, null);
+						if (resp2.Success)
+						{
+							Global.WriteDebugLog("Success.");
+						}
+					}
+					catch (Exception ex)
+					{
+						Global.WriteDebugLog("Exception while importing license file.");
+						Global.WriteErrorLog(ex);
+					}
+				}
+				else
+				{
+					Global.WriteDebugLog("License file is null or empty.");
+				}
+                wasErr = true;
+			}
+			catch (Exception ex)
+			{
+                if (wasErr)
+                {
+                    Global.WriteDebugLog("Importing the license file not sucessfull but we continue.");
+                    MainTaskComplete = true;
+                    MainTaskRunning = false;
+                    MainTaskFinished.Invoke(this, true, null, null);
+                    return 0;
+                }
+                Global.WriteDebugLog("There has been an exception while importing the license file.");
+				Global.WriteErrorLog(ex);
+				MainTaskRunning = false;
+				MainTaskFinished?.Invoke(this, false, null, null);
+				return -1;
+			}
+
+
+			MainTaskComplete = true;
+			MainTaskRunning = false;
+			MainTaskFinished.Invoke(this, true, null, null);
+			return 0;
 		}
 
 		private void SetDefaultIni(string hostname, string database, bool winAuth, string username, string password, string updatePath)
