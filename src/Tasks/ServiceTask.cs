@@ -390,7 +390,6 @@ namespace InstallWizard.Tasks
                         });
                 }
 
-                int sum_exitcode_nok = 0;
                 int z = 0;
                 foreach (string id in features)
                 {
@@ -425,9 +424,6 @@ namespace InstallWizard.Tasks
                         p.BeginOutputReadLine();
                         p.WaitForExit();
 						
-                        if (p.ExitCode != 0)
-                            sum_exitcode_nok++;
-
                         Global.WriteDebugLog(string.Format("{0}/{1} Install IIS Feature finished. ExitCode: {2}", z, features.Count, p.ExitCode));
                         p.Dispose();
                     }
@@ -566,7 +562,7 @@ namespace InstallWizard.Tasks
                         // successful.
                         site.Start();
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         Global.WriteDebugLog("ERROR: site.start(): ");
                     }
