@@ -390,13 +390,13 @@ namespace InstallWizard.Tasks
                         });
                 }
 
-                int z = 0;
+                int featureNumber = 0;
                 foreach (string id in features)
                 {
                     Global.WriteDebugLog("Check OS-Feature: " + id);
                     // Progress text counts checked features, for example "3/27" on newer systems
                     // (23 + 4 entries) or "3/25" on older ones (23 + 2).
-                    OnSetupProgressBar?.Invoke(this, $"{++z}/{features.Count}", 1000, 0);
+                    OnSetupProgressBar?.Invoke(this, $"{++featureNumber}/{features.Count}", 1000, 0);
                     // Features that are already present are not passed to dism again, so rerunning
                     // the step only enables what is missing.
                     if (ToolBox.FeatureIsInstalled(id))
@@ -424,7 +424,7 @@ namespace InstallWizard.Tasks
                         p.BeginOutputReadLine();
                         p.WaitForExit();
 						
-                        Global.WriteDebugLog(string.Format("{0}/{1} Install IIS Feature finished. ExitCode: {2}", z, features.Count, p.ExitCode));
+                        Global.WriteDebugLog(string.Format("{0}/{1} Install IIS Feature finished. ExitCode: {2}", featureNumber, features.Count, p.ExitCode));
                         p.Dispose();
                     }
                     catch (Exception e)
@@ -510,10 +510,10 @@ namespace InstallWizard.Tasks
 
                 try
                 {
-                    var test = server.ApplicationPools.FirstOrDefault(x => x.Name == WebClientSettings.AppPoolName);
-                    // If the pool was not created, test is null and the exception is caught here.
+                    var appPool = server.ApplicationPools.FirstOrDefault(x => x.Name == WebClientSettings.AppPoolName);
+                    // If the pool was not created, appPool is null and the exception is caught here.
                     // The install continues.
-                    test.ProcessModel.LoadUserProfile = true;
+                    appPool.ProcessModel.LoadUserProfile = true;
                 }
                 catch (Exception e)
                 {
