@@ -122,11 +122,11 @@ namespace InstallWizard.Tasks
                 //moving old software version
                 if (UpdatePathSettings.BackupOldData)
                 {
-                    string backupFolder = Path.Combine(UpdatePathSettings.UpdatePathLocation, "Backup");
+                    string backupFolder = Path.Combine(UpdatePathSettings.UpdatePathLocation, Constants.BackupLocation);
 
                     Directory.CreateDirectory(backupFolder);
 
-                    foreach (string folder in Directory.GetDirectories(UpdatePathSettings.UpdatePathLocation).Where(x => !x.EndsWith("Backup")))
+                    foreach (string folder in Directory.GetDirectories(UpdatePathSettings.UpdatePathLocation).Where(x => !x.EndsWith(Constants.BackupLocation)))
                     {
                         Directory.Move(folder, Path.Combine(backupFolder, Path.GetFileName(folder)));
                     }
