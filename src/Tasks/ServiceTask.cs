@@ -11,7 +11,6 @@ using Microsoft.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.Versioning;
 using System.Security.AccessControl;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -391,14 +390,13 @@ namespace InstallWizard.Tasks
                         });
                 }
 
-                int sum_exitcode_nok = 0;
-                int z = 0;
+                int featureNumber = 0;
                 foreach (string id in features)
                 {
                     Global.WriteDebugLog("Check OS-Feature: " + id);
                     // Progress text counts checked features, for example "3/27" on newer systems
                     // (23 + 4 entries) or "3/25" on older ones (23 + 2).
-                    OnSetupProgressBar?.Invoke(this, $"{++z}/{features.Count}", 1000, 0);
+                    OnSetupProgressBar?.Invoke(this, $"{++featureNumber}/{features.Count}", 1000, 0);
                     // Features that are already present are not passed to dism again, so rerunning
                     // the step only enables what is missing.
                     if (ToolBox.FeatureIsInstalled(id))
@@ -426,10 +424,7 @@ namespace InstallWizard.Tasks
                         p.BeginOutputReadLine();
                         p.WaitForExit();
 						
-                        if (p.ExitCode != 0)
-                            sum_exitcode_nok++;
-
-                        Global.WriteDebugLog(string.Format("{0}/{1} Install IIS Feature finished. ExitCode: {2}", z, features.Count, p.ExitCode));
+                        Global.WriteDebugLog(string.Format("{0}/{1} Install IIS Feature finished. ExitCode: {2}", featureNumber, features.Count, p.ExitCode));
                         p.Dispose();
                     }
                     catch (Exception e)
@@ -515,10 +510,10 @@ namespace InstallWizard.Tasks
 
                 try
                 {
-                    var test = server.ApplicationPools.FirstOrDefault(x => x.Name == WebClientSettings.AppPoolName);
-                    // If the pool was not created, test is null and the exception is caught here.
+                    var appPool = server.ApplicationPools.FirstOrDefault(x => x.Name == WebClientSettings.AppPoolName);
+                    // If the pool was not created, appPool is null and the exception is caught here.
                     // The install continues.
-                    test.ProcessModel.LoadUserProfile = true;
+                    appPool.ProcessModel.LoadUserProfile = true;
                 }
                 catch (Exception e)
                 {
@@ -567,7 +562,7 @@ namespace InstallWizard.Tasks
                         // successful.
                         site.Start();
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         Global.WriteDebugLog("ERROR: site.start(): ");
                     }
